@@ -1,0 +1,10 @@
+using HydraShared.Core.Shared;
+using HydraShared.Entities;
+using Microsoft.Extensions.Logging;
+
+namespace WorkerEngine
+{
+    public static partial class ActionEngine
+    {
+    }
+}

@@ -1,0 +1,110 @@
+using Azure;
+using Azure.Core;
+using Azure.ResourceManager;
+using Azure.ResourceManager.Compute;
+using Azure.ResourceManager.Hci;
+using Azure.ResourceManager.Network;
+using Azure.ResourceManager.Resources;
+using Hydra;
+using HydraShared;
+using HydraShared.AuthenticationEngine;
+using HydraShared.Config;
+using HydraShared.Entities;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Wvd;
+using Action = HydraShared.Entities.Action;
+
+namespace WorkerEngine
+{
+    public static partial class ActionEngine
+    {
+        private static async Task ActionLogAsync(string message, DateTime startTime, (Azure.Response<VirtualMachineResource> templateVmArm, Action action, Correlation correlation) arg, int level = 0)
+        {
+            var ts = DateTime.UtcNow - startTime;
+            string logMessage = GlobalConfig.LogInsideTimeStamps ? $"{ts.Hours:D2}:{ts.Minutes:D2}:{ts.Seconds:D2}: " : "";
+            try
+            {
+                if (level == 0)
+                    _logger.LogInformation(arg.templateVmArm?.Value?.Data?.Name + ": " + message, arg.action.Scene, arg.correlation);
+                else if (level == 1)
+                    _logger.LogWarning(arg.templateVmArm?.Value?.Data?.Name + ": " + message, arg.action.Scene, arg.correlation);
+                else
+                    _logger.LogError(arg.templateVmArm?.Value?.Data?.Name + ": " + message, arg.action.Scene, arg.correlation);
+            }
+            catch (Exception) { }
+
+            arg.action.Result = arg.action.Result + logMessage + message + "\n";
+            await Repository.ActionSetOrUpdateAsync(arg.action);
+        }
+
+        private static async Task ActionDeleteResourcesAsync((Azure.Response<VirtualMachineResource> vmXvm, Azure.Response<VirtualMachineResource> templateVmArm, ArmOperation<NetworkInterfaceResource> tempNicArm, ArmOperation<SnapshotResource> snapshotArm, ArmOperation<ManagedDiskResource> tempDiskArm, AuthenticationScene authScene, Action action, DateTime startTime, Correlation correlation) arg)
+        {
+            // vm
+            try { await arg.vmXvm.Value.DeleteAsync(WaitUntil.Completed); } catch { }
+
+            // temp nic
+            try
+            {
+                await arg.tempNicArm.Value.DeleteAsync(WaitUntil.Completed);
+            }
+            catch { }
+
+            // snapshot
+            try
+            {
+                await arg.snapshotArm.Value.DeleteAsync(WaitUntil.Completed);
+            }
+            catch { }
+
+            // temp disk
+            try
+            {
+                await arg.tempDiskArm.Value.DeleteAsync(WaitUntil.Completed);
+            }
+            catch { }
+
+            // Wait for 3 minutes for the NIC to be deleted after the vm has been deleted
+            if (arg.tempNicArm != null && arg.tempNicArm.HasValue)
+            {
+                try
+                {
+                    await arg.tempNicArm.Value.DeleteAsync(Azure.WaitUntil.Completed);
+                }
+                catch (Exception ex)
+                {
+                    await arg.authScene.ServicePrincipalInvalidLoggingTest(ex);
+                    if (ex.Message.Contains("seconds"))
+                    {
+                        await ActionLogAsync($"Have to wait for 3 minutes before the NIC can be deleted", arg.startTime, (arg.templateVmArm, arg.action, arg.correlation), 0);
+                        await Task.Delay(3 * 60 * 1000 + 1000);
+                        try
+                        {
+                            await arg.tempNicArm.Value.DeleteAsync(Azure.WaitUntil.Completed);
+                        }
+                        catch (Exception exDelNic)
+                        {
+                            await ActionLogAsync($"Cannot delete NIC: {exDelNic.Message}", arg.startTime, (arg.templateVmArm, arg.action, arg.correlation), 0);
+                        }
+                    }
+                    else
+                    {
+                        await ActionLogAsync($"Cannot delete NIC: {ex.Message}", arg.startTime, (arg.templateVmArm, arg.action, arg.correlation), 0);
+                    }
+                }
+            }
+        }
+
+        private static async Task ActionDeleteHciImageAsync((GeneralResourceClassSimple v, Response<ResourceGroupResource> rgHciImage) arg)
+        {
+            GalleryImageCollection rgHciImageCollection = arg.rgHciImage.Value.GetGalleryImages();
+            var tmp2Image = await rgHciImageCollection.GetIfExistsAsync(arg.v.Name);
+            if (tmp2Image != null && tmp2Image.HasValue)
+            {
+                await tmp2Image.Value.DeleteAsync(WaitUntil.Completed);
+            }
+        }
+    }
+}
