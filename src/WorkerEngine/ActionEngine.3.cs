@@ -1,14 +1,12 @@
 using HydraShared;
 using HydraShared.Entities;
 using HydraShared.V2;
-using HydraShared.AuthenticationEngine;
+using static HydraShared.AuthenticationEngine;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using Wvd;
 using Action = HydraShared.Entities.Action;
 using ActionState = HydraShared.Entities.ActionState;
-using Host = Wvd.HostObj;
 using System.Runtime.InteropServices;
 using Hydra;
 

@@ -44,7 +44,7 @@ public static partial class ActionEngine
         action.ResourceName = Tools.Az.GetPartOfId(config.VmResourceId, 8);
 
         // find the correct authentication scene
-        var authScene = AuthenticationEngine.AuthenticationScenes.FirstOrDefault(a => string.Equals(a.Id, action.Scene, StringComparison.CurrentCultureIgnoreCase));
+        var authScene = AuthenticationEngine.AuthenticationScenes.FirstOrDefault(a => a.Id == action.Scene);
         if (authScene == null)
             throw new AuthenticationException("Tenant not found");
 
@@ -53,6 +53,7 @@ public static partial class ActionEngine
 
         // get the machine
         Response<VirtualMachineResource>? templateVmArm = null;
+        var Shared = new { UvAsync = new Func<string, Task>(message => ActionLogAsync(message, startTime, (templateVmArm, action, correlation))) };
         Response<VirtualMachineResource>? vmXvm = null;
         try
         {
@@ -448,7 +449,7 @@ public static partial class ActionEngine
             await Shared.UvAsync("Applying local script engine and generalizing VM" + (config.StrongGeneralizing ? " (strong generalization)" : ""));
 
             // run the command on the temporary machine
-            var commandFileContent = await File.ReadAllLinesAsync(AppDomain.CurrentDomain.BaseDirectory + "\\Scripts\\SYDELIX-WVD-Image-Processing.ps1");
+            var commandFileContent = await File.ReadAllLinesAsync(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Scripts", "SYDELIX-WVD-Image-Processing.ps1"));
 
             var command = new HydraShared.RunCommandInput
             {

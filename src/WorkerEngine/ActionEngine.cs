@@ -1,7 +1,7 @@
 using AutoMapper;
 using HydraShared;
 using HydraShared.Entities;
-using HydraShared.Tools;
+using static HydraShared.Tools;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -24,10 +24,6 @@ public static partial class ActionEngine
     private static Mapper _mapper;
     private static string _connectionString;
     private static Task _actionScheduler;
-    private static bool _actionSchedulerStop;
-
-    private static ConcurrentDictionary<Guid, bool> _actionsRunning = new();
-    private static readonly SemaphoreSlim _semaphoreSecurityUpdate = new(1, 1);
 
     public static async Task InitializeAsync(ILogger logger, Mapper mapper, IConfiguration config)
     {
@@ -47,7 +43,7 @@ public static partial class ActionEngine
             await Repository.ActionsSetOrUpdateAsync(actionsDestroyed);
             if (actionsDestroyed.Count > 0)
             {
-                await Hydra.SendTeamsMessage("Engine", "Jobs canceled", new List<string>() 
+                await Hydra.Teams.SendTeamsMessage("Engine", "Jobs canceled", new List<string>() 
                     {$"{actionsDestroyed.Count} tasks are stopped due a start of the engine. This rarely happens when Microsoft platform services are maintained/patched or migrated to other hardware."});
             }
         }
@@ -254,6 +250,9 @@ public static partial class ActionEngine
                 case ActionType.AzResourceAutomationFileShareSetQuota:
                     await AzResourceAutomationFileShareSetQuota(action, subCorrelation);
                     break;
+                case ActionType.ImagingVm:
+                    await VmCreateImageAsync(action, subCorrelation);
+                    break;
 
                 default:
                     _logger.LogDebug($"Ending action {action.Type:G} for scene {action.Scene} with id {action.Id} for target {action.TargetId} or resource id {action.ResourceId}",
@@ -429,14 +428,14 @@ public static partial class ActionEngine
 
     public static async Task HostPoolReplaceSessionHosts(Action action, Correlation correlation)
     {
-        await SpecialActions.HostPoolReplaceSessionHosts(action, _logger);
+        await ReplacerRun(action, correlation);
     }
 
     public static async Task<bool> ProvideLogs(Action action, Correlation correlation)
     {
-        var applicationHome = Config.UseAppServiceLogFilePath ? Environment.GetEnvironmentVariable("home") + "\\LogFiles" : Environment.CurrentDirectory;
-        var destination = Config.LocalExchangePath + "\\WorkerEngine.log";
-        System.IO.File.Copy(applicationHome + "\\WorkerEngine.log", destination, true);
+        var applicationHome = Config.UseAppServiceLogFilePath ? System.IO.Path.Combine(Environment.GetEnvironmentVariable("home"), "LogFiles") : Environment.CurrentDirectory;
+        var destination = System.IO.Path.Combine(Config.LocalExchangePath, "WorkerEngine.log");
+        System.IO.File.Copy(System.IO.Path.Combine(applicationHome, "WorkerEngine.log"), destination, true);
         action.Result = "Logfile copied";
         action.State = ActionState.Done;
         return true;

@@ -1,6 +1,5 @@
 using HydraShared;
 using HydraShared.Entities;
-using HydraShared.Logging;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Newtonsoft.Json;
 using System.Dynamic;

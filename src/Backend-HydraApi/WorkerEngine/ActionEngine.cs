@@ -1,4 +1,3 @@
-using HydraShared.Core.Shared;
 using HydraShared.Entities;
 using Microsoft.Extensions.Logging;
 

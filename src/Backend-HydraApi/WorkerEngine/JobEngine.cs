@@ -1,7 +1,6 @@
 using HydraShared;
 using HydraShared.Entities;
 using AutoMapper;
-using HydraShared.Core;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

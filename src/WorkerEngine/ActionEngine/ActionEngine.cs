@@ -7,14 +7,13 @@ using Azure.ResourceManager.Network;
 using Azure.ResourceManager.Resources;
 using Hydra;
 using HydraShared;
-using HydraShared.AuthenticationEngine;
-using HydraShared.Config;
+using static HydraShared.AuthenticationEngine;
+using static HydraShared.Config;
 using HydraShared.Entities;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Wvd;
 using Action = HydraShared.Entities.Action;
 
 namespace WorkerEngine
@@ -99,7 +98,7 @@ namespace WorkerEngine
 
         private static async Task ActionDeleteHciImageAsync((GeneralResourceClassSimple v, Response<ResourceGroupResource> rgHciImage) arg)
         {
-            GalleryImageCollection rgHciImageCollection = arg.rgHciImage.Value.GetGalleryImages();
+            Azure.ResourceManager.Hci.GalleryImageCollection rgHciImageCollection = arg.rgHciImage.Value.GetGalleryImages();
             var tmp2Image = await rgHciImageCollection.GetIfExistsAsync(arg.v.Name);
             if (tmp2Image != null && tmp2Image.HasValue)
             {
