@@ -35,6 +35,7 @@ namespace WorkerEngine.Tests
         public const string ResourceGroup = Subscription + "/resourceGroups/rg-avd";
         public const string Subnet = ResourceGroup + "/providers/Microsoft.Network/virtualNetworks/vnet/subnets/default";
         public static readonly Guid SceneId = Guid.Parse("5ce7e000-0000-4000-8000-000000000001");
+        public static readonly Guid CleanupJobId = Guid.Parse("64b5baf6-b0d1-4bc4-aa0e-20a171ec193e");
 
         private Process _standIn;
         private readonly HttpClient _http = new();
@@ -90,6 +91,7 @@ namespace WorkerEngine.Tests
             foreach (var state in new[] { ActionState.Inprogress, ActionState.Wait4Canceling, ActionState.Open })
                 LeftOverActions.Add(new Action { Type = ActionType.SessionHostStart, State = state, CreatedFrom = "previous run" });
             await Repository.ActionsSetOrUpdateAsync(LeftOverActions);
+            await Repository.JobsSetOrUpdateAsync(new Job { Id = CleanupJobId, Name = "Database clean-up", Description = "Stored by a previous run", IsEnabled = true, ReScheduleInMinutes = 1440, NextRunUtc = DateTime.UtcNow.AddDays(1) });
 
             await WorkerEngine.StartAsync(new ConfigurationBuilder().AddConfiguration(settings).AddInMemoryCollection(overrides).Build());
 
