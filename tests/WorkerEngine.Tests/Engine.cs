@@ -148,6 +148,11 @@ namespace WorkerEngine.Tests
             throw new TimeoutException($"{action.Type} did not finish: {(await Repository.ActionGetAsync(action.Id)).Result}");
         }
 
+        public Task<Action> RunAsync(ActionType type, Guid targetId, string configuration = null)
+        {
+            return RunAsync(new Action { Type = type, TargetId = targetId, Configuration = configuration, CreatedFrom = "tester@contoso.com" });
+        }
+
         /// <summary>
         /// Waits until the condition holds
         /// </summary>
