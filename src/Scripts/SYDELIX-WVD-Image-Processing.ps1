@@ -5,7 +5,7 @@ param(
     [string]$AltAvdAgentDownloadUrl64 = "",
     [string]$AltAvdBootloaderDownloadUrl64 = ""
 )
-if ($Mode -ne "Generalize") { throw "Unknown mode $Mode" }
+if ($Mode -ne "Generalize") { exit 1 }
 if ($StrongGeneralize -eq "1") {
     # strong generalization: remove the AVD agent and its registration, so the image registers anew
     Get-Package -Name "Remote Desktop*Agent*" -ErrorAction SilentlyContinue | Uninstall-Package -Force -ErrorAction SilentlyContinue

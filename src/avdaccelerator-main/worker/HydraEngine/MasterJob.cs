@@ -114,7 +114,7 @@ namespace WorkerEngine
 
             try
             {
-                List<AzResourceAutomation> imagingDefinitions = await Repository.AzResourceAutomationsGetAsync();
+                List<AzResourceAutomation> imagingDefinitions = await Repository.AzResourceAutomationsGetAsync(type: AzResourceAutomationType.TemplateSpecsImageCreation);
 
                 if (imagingDefinitions.Any())
                 {
