@@ -301,7 +301,7 @@ public static partial class ActionEngine
 			action.Result += $"The process of replacing hosts ends. Non-replaced hosts: {shostsQueued.Count}";
 			_logger.LogInformation($"The process of replacing hosts ends. Non-replaced hosts: {shostsQueued.Count}", action.Scene, correlation);
 			
-			action.State = action.State = ActionState.InProgress;
+			action.State = action.State = ActionState.Completed;
 
 			await Repository.ActionSetOrUpdateAsync(action);
 		}

@@ -1,5 +1,8 @@
 using Azure;
 using Azure.Core;
+using Azure.ResourceManager.Storage;
+using Azure.Storage;
+using Azure.Storage.Files.Shares;
 using Hydra;
 using HydraShared;
 using HydraShared.Entities;
@@ -24,9 +27,44 @@ namespace WorkerEngine
                 return await new Rollout(this, ConfigurationObj.RolloutConfiguration ?? new RolloutConfiguration(), correlation).GetNewestImageId(imageResourceId, includeExcludedFromLatest, isHciProvider, correlation);
             }
 
+            /// <summary>
+            /// Removes the users' FSLogix profile containers (directories "SID_user" or "user_SID") from the pool's profile share
+            /// </summary>
             public async Task<Result> FsLogixProfilesRemoveAsync(List<UpnHostPool> upnHostPools, Correlation correlation)
             {
-                throw new NotImplementedException();
+                var shareId = ConfigurationObj.FsLogixProfileShareResourceId;
+                if (string.IsNullOrEmpty(shareId))
+                    return new Result(false, $"{HostPoolV2Obj.Name}: no FSLogix profile share configured\n");
+
+                var client = await Wvd.Scene.GetAzResArmClientAsync(correlation);
+                var account = (await client.GetStorageAccountResource(new ResourceIdentifier(Tools.Az.GetPartsOfId(shareId, 8))).GetAsync()).Value;
+                string key = null;
+                await foreach (var accountKey in account.GetKeysAsync())
+                    key ??= accountKey.Value;
+                var share = new ShareClient(new Uri(account.Data.PrimaryEndpoints.FileUri, Tools.Az.GetPartOfId(shareId, 12)), new StorageSharedKeyCredential(account.Data.Name, key));
+                var users = upnHostPools.Select(n => n.Upn.Split('@')[0]).ToList();
+
+                var removed = 0;
+                var failures = "";
+                await foreach (var item in share.GetRootDirectoryClient().GetFilesAndDirectoriesAsync())
+                {
+                    if (!item.IsDirectory || !users.Any(n => item.Name.EndsWith("_" + n, StringComparison.OrdinalIgnoreCase) || item.Name.StartsWith(n + "_", StringComparison.OrdinalIgnoreCase)))
+                        continue;
+                    try
+                    {
+                        var profile = share.GetDirectoryClient(item.Name);
+                        await foreach (var file in profile.GetFilesAndDirectoriesAsync())
+                            if (!file.IsDirectory)
+                                await profile.DeleteFileAsync(file.Name);
+                        await profile.DeleteAsync();
+                        removed++;
+                    }
+                    catch (RequestFailedException ex)
+                    {
+                        failures += $"{HostPoolV2Obj.Name}: profile {item.Name} couldn't be removed: {ex.ErrorCode}\n";
+                    }
+                }
+                return new Result(failures == "", failures == "" ? $"{HostPoolV2Obj.Name}: {removed} profiles removed\n" : failures);
             }
         }
 

@@ -43,6 +43,8 @@ namespace WorkerEngine
         {
             public Dictionary<string, string> DeploymentTags { get; set; } = new();
             public RolloutConfiguration RolloutConfiguration { get; set; }
+            /// <summary>The Azure file share with the pool's FSLogix profile containers</summary>
+            public string FsLogixProfileShareResourceId { get; set; }
         }
 
         /// <summary>

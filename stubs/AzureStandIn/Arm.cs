@@ -200,6 +200,10 @@ public partial class Arm
         {
             return UserSessionAction(target, action, body);
         }
+        if (IsType(target, StorageAccountType) && Ids.Same(action, "listKeys"))
+        {
+            return ListKeys(target);
+        }
         return UnknownAction(target, action);
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for Azure as the WorkerEngine reaches it over HTTPS: Entra ID, Resource Manager, Resource Graph, the Log
+// Stand-in for Azure as the WorkerEngine reaches it over HTTPS: Entra ID, Resource Manager, Resource Graph, Azure Files, the Log
 // Analytics data collector, Teams webhooks, and the product maker's backend (which always refuses). State is in memory.
 using System.Text.Json.Nodes;
 using AzureStandIn;
@@ -10,6 +10,20 @@ var app = builder.Build();
 var identity = new Identity(app.Configuration);
 var journals = new Journals();
 var arm = new Arm(identity, journals);
+var files = new Files();
+
+// Azure Files (the storage SDK's requests)
+app.Use(async (context, next) =>
+{
+    if (Files.IsFileRequest(context.Request))
+    {
+        await files.Handle(context.Request).ExecuteAsync(context);
+    }
+    else
+    {
+        await next();
+    }
+});
 
 // Entra ID
 app.MapPost("/{tenant}/oauth2/v2.0/token", identity.IssueToken);

@@ -188,6 +188,17 @@ namespace WorkerEngine.Tests
             return JArray.Parse(await _http.GetStringAsync(Url + path));
         }
 
+        /// <summary>
+        /// A request to the stand-in's Azure Files (a path ending with "/" is a directory)
+        /// </summary>
+        public async Task<string> FileAsync(string method, string path)
+        {
+            var request = new HttpRequestMessage(new HttpMethod(method), Url + path.TrimEnd('/') + (path.EndsWith("/") ? "?restype=directory" : ""));
+            request.Headers.Add("x-ms-version", "2025-05-05");
+            request.Headers.TryAddWithoutValidation("Authorization", "SharedKey fslogix:test");
+            return await (await _http.SendAsync(request)).EnsureSuccessStatusCode().Content.ReadAsStringAsync();
+        }
+
         public static string PowerState(JObject vm)
         {
             return vm["properties"]["instanceView"]["statuses"].Select(n => n["code"].ToString()).First(n => n.StartsWith("PowerState/"));
