@@ -1,11 +1,9 @@
 using Azure.ResourceManager;
-using Hydra;
 using HydraShared;
 using HydraShared.DB;
 using HydraShared.Entities;
 using HydraShared.V2;
 using Newtonsoft.Json;
-using Action = HydraShared.Entities.Action;
 
 namespace WorkerEngine
 {

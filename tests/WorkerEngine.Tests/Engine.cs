@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using HydraShared;
 using HydraShared.DB;
 using HydraShared.Entities;
 using Microsoft.EntityFrameworkCore;

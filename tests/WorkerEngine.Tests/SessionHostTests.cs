@@ -43,7 +43,9 @@ namespace WorkerEngine.Tests
             Assert.Equal(("PowerState/deallocated", 0), (await PowerAsync("hp-power-0"), (int)(await PropertiesAsync("hp-power", "hp-power-0"))["sessions"]));
             await CompletedAsync(ActionType.SessionHostStart, hosts[0]);
             Assert.Equal("PowerState/running", await PowerAsync("hp-power-0"));
-            await _engine.PutAsync(Vm("hp-power-0"), (await _engine.GetAsync(Vm("hp-power-0"))).Also(n => n["properties"]["instanceView"]["statuses"][1]["code"] = "PowerState/stopped"));
+            var stopped = await _engine.GetAsync(Vm("hp-power-0"));
+            stopped["properties"]["instanceView"]["statuses"][1]["code"] = "PowerState/stopped";
+            await _engine.PutAsync(Vm("hp-power-0"), stopped);
             await CompletedAsync(ActionType.SessionHostRestart, hosts[0]);
             Assert.Equal("PowerState/running", await PowerAsync("hp-power-0"));
 
@@ -135,15 +137,6 @@ namespace WorkerEngine.Tests
                 var action = await _engine.RunAsync(type, unknown, "{}");
                 return (action.State, action.Result);
             }
-        }
-    }
-
-    internal static class JObjectExtensions
-    {
-        public static JObject Also(this JObject json, System.Action<JObject> change)
-        {
-            change(json);
-            return json;
         }
     }
 }

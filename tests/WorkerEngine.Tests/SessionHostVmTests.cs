@@ -1,8 +1,6 @@
-using HydraShared.DB;
 using HydraShared.Entities;
 using Newtonsoft.Json;
 using Xunit;
-using Action = HydraShared.Entities.Action;
 
 namespace WorkerEngine.Tests
 {

@@ -172,7 +172,6 @@ namespace HydraShared.Entities
         public Guid Id { get; set; }
         public Guid HostPoolId { get; set; }
         public DateTime TimeStampUtc { get; set; }
-        public int Sessions { get; set; }
     }
 
     public class LocalHostPoolStatisticDetail

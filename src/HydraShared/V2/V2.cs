@@ -10,14 +10,11 @@ namespace HydraShared.V2
     {
         public string Id { get; set; }
         public string Name { get; set; }
-        public string Location { get; set; }
-        public Dictionary<string, string> Tags { get; set; } = new();
         public HostPoolV2Properties Properties { get; set; } = new();
     }
 
     public class HostPoolV2Properties
     {
-        public string HostPoolType { get; set; }
         public SessionHostLoadBalancingAlgorithm LoadBalancerType { get; set; }
         /// <summary>"Automated" for a pool whose session hosts Azure manages</summary>
         public string ManagementType { get; set; }
@@ -76,7 +73,6 @@ namespace HydraShared.V2
     public class UserSessionV2
     {
         public string Id { get; set; }
-        public string Name { get; set; }
         public UserSessionV2Properties Properties { get; set; } = new();
     }
 
