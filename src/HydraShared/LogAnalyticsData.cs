@@ -25,7 +25,7 @@ namespace HydraShared
         {
             _workspaceId = workspaceId;
             _sharedKey = sharedKey;
-            _url = url;
+            _url = string.IsNullOrEmpty(url) ? $"https://{workspaceId}.ods.opinsights.azure.com/" : url;
         }
 
         public async Task PostDataAsync(string logType, string json, string timeGeneratedField = null)
