@@ -127,20 +127,30 @@ namespace WorkerEngine
             }
         }
 
+        private static readonly SemaphoreSlim _registrationTokenLock = new(1, 1);
+
         /// <summary>
-        /// The host pool's registration token; a new one when there is none
+        /// The host pool's registration token; a new one when there is none. One caller at a time, so that concurrent hosts share the token one of them made
         /// </summary>
         private async Task<string> RegistrationTokenAsync(AvdArmClient avd)
         {
             var hostPoolId = HostPoolObj.HostPoolV2Obj.Id;
-            var token = (await avd.PostAsync(hostPoolId + "/retrieveRegistrationToken", null))?["token"]?.ToString();
-            if (string.IsNullOrEmpty(token))
+            await _registrationTokenLock.WaitAsync();
+            try
             {
-                var registrationInfo = new JObject { ["expirationTime"] = DateTime.UtcNow.AddDays(1).ToString("o"), ["registrationTokenOperation"] = "Update" };
-                var hostPool = await avd.PatchAsync(hostPoolId, new JObject { ["properties"] = new JObject { ["registrationInfo"] = registrationInfo } });
-                token = hostPool["properties"]?["registrationInfo"]?["token"]?.ToString();
+                var token = (await avd.PostAsync(hostPoolId + "/retrieveRegistrationToken", null))?["token"]?.ToString();
+                if (string.IsNullOrEmpty(token))
+                {
+                    var registrationInfo = new JObject { ["expirationTime"] = DateTime.UtcNow.AddDays(1).ToString("o"), ["registrationTokenOperation"] = "Update" };
+                    var hostPool = await avd.PatchAsync(hostPoolId, new JObject { ["properties"] = new JObject { ["registrationInfo"] = registrationInfo } });
+                    token = hostPool["properties"]?["registrationInfo"]?["token"]?.ToString();
+                }
+                return token;
             }
-            return token;
+            finally
+            {
+                _registrationTokenLock.Release();
+            }
         }
 
         /// <summary>

@@ -48,7 +48,8 @@ namespace WorkerEngine.Tests
             Assert.Equal("Rolling out 2 new session hosts\nA specific number of new hosts have been created (2)", added.Result);
             var vm = await _engine.GetAsync(Vm("roll-1"));
             Assert.Equal((Definition + "/versions/1.1.0", "avdadmin", "hp-roll"), (vm["properties"]["storageProfile"]["imageReference"]["id"].ToString(), vm["properties"]["osProfile"]["adminUsername"].ToString(), vm["tags"]["AVD.HostPool"].ToString()));
-            Assert.Equal(Vm("roll-1"), (await _engine.GetAsync(SessionHost("hp-roll", "roll-1")))["properties"]["resourceId"].ToString());
+            foreach (var name in new[] { "roll-0", "roll-1" })
+                Assert.Equal(Vm(name), (await _engine.GetAsync(SessionHost("hp-roll", name)))?["properties"]["resourceId"].ToString());
             Assert.Equal("Pa55w0rd!", new AuthenticationEngine.AuthenticationScene().DecryptString(JsonConvert.DeserializeObject<RolloutCommand>(added.Configuration).RolloutConfiguration.LocalPwEncrypted));
 
             command.Count = 1;
