@@ -117,6 +117,10 @@ public partial class Arm
         {
             KeepInstanceView(resource, existing);
         }
+        if (IsType(resource, DiskType))
+        {
+            FillDiskTier(resource);
+        }
         if (IsType(resource, HostPoolType))
         {
             UpdateRegistration(resource, resource);

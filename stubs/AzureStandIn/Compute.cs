@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.Compute: a virtual machine's instance view and power actions, Run Command played plainly as
-// the guest would, deleting a VM's NICs and disks marked "Delete" with it, and SAS access to managed disks.
+// the guest would, deleting a VM's NICs and disks marked "Delete" with it, a disk's sku tier, and SAS access to managed disks.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -161,6 +161,16 @@ public partial class Arm
         if (Reply.Str(id) != null && Ids.Same(Reply.Str(deleteOption), "Delete"))
         {
             store.Remove(Ids.Normalize(Reply.Str(id)));
+        }
+    }
+
+    // Azure reports a managed disk's sku tier, derived from the sku name
+    static void FillDiskTier(JsonObject disk)
+    {
+        var name = Reply.Str(disk["sku"]?["name"]);
+        if (name != null && Reply.Str(disk["sku"]["tier"]) == null)
+        {
+            disk["sku"]["tier"] = name.StartsWith("Premium", StringComparison.OrdinalIgnoreCase) ? "Premium" : name.StartsWith("UltraSSD", StringComparison.OrdinalIgnoreCase) ? "Ultra" : "Standard";
         }
     }
 

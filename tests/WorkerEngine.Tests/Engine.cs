@@ -211,7 +211,7 @@ namespace WorkerEngine.Tests
             var disk = await PutAsync($"{ResourceGroup}/providers/Microsoft.Compute/disks/{name}-osdisk", new
             {
                 location = "westeurope",
-                sku = new { name = "Standard_LRS", tier = "Standard" },
+                sku = new { name = "Standard_LRS" },
                 properties = new { diskSizeGB = 128, osType = "Windows", creationData = new { createOption = "Empty" } }
             });
             var nic = await PutAsync($"{ResourceGroup}/providers/Microsoft.Network/networkInterfaces/{name}-nic", new

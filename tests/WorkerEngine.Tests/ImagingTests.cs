@@ -78,7 +78,7 @@ namespace WorkerEngine.Tests
         public async Task ImagingFailsForTrustedLaunchWithoutDefinitionAndCleansUpAfterAFailingScript()
         {
             var trusted = await _engine.VmAsync("img-trusted");
-            await _engine.PutAsync(Id("disks", "img-trusted-osdisk"), new { location = "westeurope", sku = new { name = "Standard_LRS", tier = "Standard" }, properties = new { securityProfile = new { securityType = "TrustedLaunch" } } });
+            await _engine.PutAsync(Id("disks", "img-trusted-osdisk"), new { location = "westeurope", sku = new { name = "Standard_LRS" }, properties = new { securityProfile = new { securityType = "TrustedLaunch" } } });
             var refused = await ImageAsync(new AzResourceAutomationVmImageCreation { VmResourceId = trusted, ImageName = "img-trusted" });
             Assert.Equal(ActionState.Error, refused.State);
             Assert.Contains("The VM is secure-boot-enabled. Please select a secure-boot-enabled Gallery definition", refused.Result);
