@@ -21,7 +21,6 @@ namespace HydraShared
         public static string LocalExchangePath { get; set; }
         public static string UpdateScriptAndCollectionsBackendUrl { get; set; }
         public static string LicenseBackendUrl { get; set; }
-        public static string LicensePublicKey { get; set; }
         public static string TeamsWebhookUrl { get; set; }
         public static string AvdDscModulesUrl { get; set; }
         public static string LogAnalyticsWorkspaceId { get; set; }

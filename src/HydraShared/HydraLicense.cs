@@ -43,13 +43,18 @@ namespace HydraShared
         /// </summary>
         public static class LicenseCryptoRsaEngine
         {
+            /// <summary>
+            /// The maker's public key (PEM); the maker's own, not held by this project, so signed data is refused
+            /// </summary>
+            private const string MakerPublicKey = "";
+
             public static string ReadSignedData(string signedData)
             {
-                if (string.IsNullOrEmpty(Config.LicensePublicKey))
+                if (string.IsNullOrEmpty(MakerPublicKey))
                     throw new CryptographicException("No public key of the maker to verify the signed data");
                 var signed = JsonConvert.DeserializeAnonymousType(signedData, new { Data = "", Signature = "" });
                 using var rsa = RSA.Create();
-                rsa.ImportFromPem(Config.LicensePublicKey);
+                rsa.ImportFromPem(MakerPublicKey);
                 if (!rsa.VerifyData(Encoding.UTF8.GetBytes(signed.Data), Convert.FromBase64String(signed.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
                     throw new CryptographicException("The signature of the data is not valid");
                 return signed.Data;
