@@ -126,7 +126,7 @@ namespace WorkerEngine.Tests
             }
 
             var job = await Engine.WaitForAsync(async () => (await Repository.JobsGetAsync(true)).Single(n => n.Id == Engine.CleanupJobId), n => n.Result?.StartsWith("Successful finished at") == true);
-            Assert.True(job.NextRunUtc > DateTime.UtcNow.AddHours(1));
+            Assert.True(job.NextRunUtc > DateTime.UtcNow && job.NextRunUtc <= DateTime.UtcNow.AddDays(1));
             Assert.Equal(JobState.Pending, job.State);
             await using (var db = new HydraDbContext())
             {
