@@ -153,6 +153,9 @@ namespace HydraShared
                 var fitting = (int)Math.Min(count, FreeCores(wanted.Family) / wanted.Cores);
                 if (fitting == count)
                     return (count, "");
+                // the regional and spot cores are shared by all sizes: those of the fitting VMs are taken
+                free["cores"] = free.GetValueOrDefault("cores", long.MaxValue) - (long)fitting * wanted.Cores;
+                free["lowPriorityCores"] = free.GetValueOrDefault("lowPriorityCores") - (long)fitting * wanted.Cores;
                 var other = sizes.FirstOrDefault(n => n.Cores == wanted.Cores && n.Family != wanted.Family && FreeCores(n.Family) / n.Cores >= count - fitting);
                 logger.LogInformation("Quota for {Size}: {Fitting} of {Count} VMs fit; other size: {Other}", vmSize, fitting, count, other.Size);
                 return (fitting, other.Size ?? "");

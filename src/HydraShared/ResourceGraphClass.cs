@@ -28,8 +28,15 @@ namespace HydraShared
                 var client = await _scene.GetAzResArmClientAsync();
                 await foreach (var tenant in client.GetTenants().GetAllAsync())
                 {
-                    var result = await tenant.GetResourcesAsync(new ResourceQueryContent(query));
-                    return JsonConvert.DeserializeObject<List<T>>(result.Value.Data.ToString());
+                    var content = new ResourceQueryContent(query);
+                    var rows = new List<T>();
+                    do
+                    {
+                        var result = await tenant.GetResourcesAsync(content);
+                        rows.AddRange(JsonConvert.DeserializeObject<List<T>>(result.Value.Data.ToString()));
+                        content.Options = new ResourceQueryRequestOptions { SkipToken = result.Value.SkipToken };
+                    } while (content.Options.SkipToken != null);
+                    return rows;
                 }
                 return new List<T>();
             }

@@ -124,7 +124,12 @@ public static partial class ActionEngine
 								}
 							}
 						}
-						catch { }
+						catch (Exception ex)
+						{
+							_logger.LogWarning(ex, $"Checking the replacement failed", action.Scene, correlation);
+							if (replacingStartTime.AddMinutes(replacement.MaxWaitForAllHostsInMinutes) < DateTime.UtcNow)
+								throw;
+						}
 
 						if (!waitingForUpdate)
 						{
@@ -202,7 +207,8 @@ public static partial class ActionEngine
 					}
 
 					var shostsAdded = shostsQueued
-						.Where(n => n.SessionHostV2Obj.Properties.Status !=
+						.Where(n => inProgress.All(p => p.Item1 != n.Id) &&
+						            n.SessionHostV2Obj.Properties.Status !=
 						            SessionHostStatus.Deallocating && 
 						            n.SessionHostV2Obj.Properties.Status !=
 						            SessionHostStatus.Deallocated && 

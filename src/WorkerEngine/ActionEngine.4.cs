@@ -550,8 +550,11 @@ public static partial class ActionEngine
 
             // wait until the script has powered off the temporary VM
             powerState = AzureVmPowerState.Unknown;
+            var powerOffStartTime = DateTime.UtcNow;
             while (powerState != AzureVmPowerState.Stopped)
             {
+                if (powerState is AzureVmPowerState.Deallocating or AzureVmPowerState.Deallocated || powerOffStartTime.AddMinutes(60) < DateTime.UtcNow)
+                    throw new Exception($"The temporary VM was not powered off by the generalizing script (power state: {powerState})");
                 await Shared.UvAsync("Waiting for the temporary VM (power off)");
                 powerState = await Tools.Az.GetPowerStateArmAsync((vmXvm, null, null), correlation);
                 await Task.Delay(10000);
@@ -896,6 +899,7 @@ public static partial class ActionEngine
 
                             retry = true;
                             await Shared.UvAsync("Uploading image to Azure Local (operation in progress)");
+                            await Task.Delay(60000);
                         }
 
                         retries--;
@@ -1065,7 +1069,8 @@ public static partial class ActionEngine
             if (Config.GlobalConfig.DebugDontDeallocateVmIfImagingFailed)
             {
                 await Shared.UvAsync("Deallocate temp VM for further debugging");
-                await vmXvm.Value.DeallocateAsync(WaitUntil.Completed);
+                if (vmXvm != null)
+                    await vmXvm.Value.DeallocateAsync(WaitUntil.Completed);
 
                 try
                 {

@@ -88,7 +88,11 @@ public static partial class ActionEngine
                             if (!_actionsRunning.ContainsKey(action.Id))
                             {
                                 _actionsRunning.TryAdd(action.Id, true);
-                                StartActionAsync(action);
+                                StartActionAsync(action).ContinueWith(task =>
+                                {
+                                    _logger.LogError(task.Exception, $"Saving the action {action.Id} failed");
+                                    _actionsRunning.TryRemove(action.Id, out _);
+                                }, TaskContinuationOptions.OnlyOnFaulted);
                             }
                         }
                     }
@@ -375,7 +379,7 @@ public static partial class ActionEngine
             {
                 throw new Exception("The pool " + hostPoolObj.HostPoolV2Obj.Name + " has no default rollout configuration");
             }
-            var command = new RolloutCommand() { BucketSize = 1, Count = 1, RolloutConfiguration = hostPoolObj.ConfigurationObj.RolloutConfiguration };
+            var command = new RolloutCommand() { BucketSize = 1, Count = 1, RolloutConfiguration = JsonConvert.DeserializeObject<RolloutConfiguration>(JsonConvert.SerializeObject(hostPoolObj.ConfigurationObj.RolloutConfiguration)) };
             dynamic configJson;
             configJson = (Newtonsoft.Json.Linq.JObject)JsonConvert.DeserializeObject(action.Configuration);
             foreach (JProperty property in configJson.Properties())

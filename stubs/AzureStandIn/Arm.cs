@@ -14,11 +14,13 @@ public partial class Arm
     readonly ArmStore store = new();
     readonly Identity identity;
     readonly Journals journals;
+    readonly int pageSize;
 
-    public Arm(Identity identity, Journals journals)
+    public Arm(Identity identity, Journals journals, int pageSize)
     {
         this.identity = identity;
         this.journals = journals;
+        this.pageSize = pageSize;
     }
 
     public async Task<IResult> Handle(HttpRequest request)
@@ -219,7 +221,11 @@ public partial class Arm
         var name = Ids.Name(id);
         var type = Ids.TypeOf(id);
         resource["id"] = id;
-        resource["name"] = name;
+        // a usage's name is an object (value, localizedValue); every other name is the id's last segment
+        if (resource["name"] is not JsonObject)
+        {
+            resource["name"] = name;
+        }
         if (type != null)
         {
             resource["type"] = type;

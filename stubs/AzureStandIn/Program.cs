@@ -9,7 +9,7 @@ var app = builder.Build();
 
 var identity = new Identity(app.Configuration);
 var journals = new Journals();
-var arm = new Arm(identity, journals);
+var arm = new Arm(identity, journals, app.Configuration.GetValue("ResourceGraphPageSize", 1000));
 var files = new Files();
 
 // Azure Files (the storage SDK's requests)

@@ -1,5 +1,6 @@
 // Stand-in for Azure Resource Graph: answers a KQL query from the stored resources. It reads only the type
 // (type == / =~ "x") and a few where-clauses joined with "and"; project, extend, order by and the rest are ignored.
+// Rows come in pages of ResourceGraphPageSize (1000, as Azure's) with a $skipToken to the next page.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -54,13 +55,20 @@ public partial class Arm
             filters.AddRange(clause.Matches(query).Select(filter));
         }
         var rows = store.All.Where(r => filters.All(f => f(r))).Select(Row).ToArray();
-        return Reply.Json(new JsonObject
+        var skip = int.TryParse(Reply.Str(body?["options"]?["$skipToken"]), out var token) ? token : 0;
+        var page = rows.Skip(skip).Take(pageSize).ToArray();
+        var answer = new JsonObject
         {
             ["totalRecords"] = rows.Length,
-            ["count"] = rows.Length,
+            ["count"] = page.Length,
             ["resultTruncated"] = "false",
-            ["data"] = new JsonArray(rows)
-        });
+            ["data"] = new JsonArray(page)
+        };
+        if (skip + page.Length < rows.Length)
+        {
+            answer["$skipToken"] = (skip + page.Length).ToString();
+        }
+        return Reply.Json(answer);
     }
 
     static string Tag(JsonObject resource, string key)

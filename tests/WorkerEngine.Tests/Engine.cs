@@ -59,6 +59,7 @@ namespace WorkerEngine.Tests
             var start = new ProcessStartInfo("dotnet", $"\"{standInDll}\" --urls {Url}") { WorkingDirectory = Path.GetDirectoryName(standInDll), RedirectStandardOutput = true };
             start.Environment["Kestrel__Certificates__Default__Path"] = Path.Combine(root, ".standin", "localhost.crt");
             start.Environment["Kestrel__Certificates__Default__KeyPath"] = Path.Combine(root, ".standin", "localhost.key");
+            start.Environment["ResourceGraphPageSize"] = "1";
             _standIn = Process.Start(start);
             for (var i = 0; i < 100 && !await AnswersAsync(); i++)
                 await Task.Delay(200);
@@ -170,6 +171,11 @@ namespace WorkerEngine.Tests
             var response = await _http.PutAsync(Url.TrimEnd('/') + id + "?api-version=2024-04-03", new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));
             response.EnsureSuccessStatusCode();
             return JObject.Parse(await response.Content.ReadAsStringAsync());
+        }
+
+        public async Task DeleteAsync(string id)
+        {
+            (await _http.DeleteAsync(Url.TrimEnd('/') + id + "?api-version=2024-04-03")).EnsureSuccessStatusCode();
         }
 
         /// <returns>the resource, or null if it doesn't exist</returns>

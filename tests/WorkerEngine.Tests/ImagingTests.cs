@@ -93,6 +93,17 @@ namespace WorkerEngine.Tests
                 var failed = await ImageAsync(new AzResourceAutomationVmImageCreation { VmResourceId = vm, ImageName = "img-failing" });
                 Assert.Equal(ActionState.Failed, failed.State);
                 Assert.Contains("An error occurred running the script: sysprep failed\nCleaning up\n", failed.Result);
+
+                // the script leaves the temporary VM running and it is deallocated instead
+                await File.WriteAllTextAsync(script, "Write-Output \"sysprep started\"");
+                var stuck = ImageAsync(new AzResourceAutomationVmImageCreation { VmResourceId = await _engine.VmAsync("img-stuck"), ImageName = "img-stuck" });
+                var runs = await Engine.WaitForAsync(() => _engine.ReceivedAsync("standin/runcommands"), n => n.Any(m => m["vmId"].ToString().Contains("/TEMP_img-stuck_")));
+                var temp = await _engine.GetAsync(runs.First(m => m["vmId"].ToString().Contains("/TEMP_img-stuck_"))["vmId"].ToString());
+                temp["properties"]["instanceView"]["statuses"].First(n => n["code"].ToString().StartsWith("PowerState/"))["code"] = "PowerState/deallocated";
+                await _engine.PutAsync(temp["id"].ToString(), temp);
+                Assert.Equal(ActionState.Failed, (await stuck).State);
+                Assert.Contains("The temporary VM was not powered off by the generalizing script (power state: Deallocated)", (await stuck).Result);
+                Assert.Null(await _engine.GetAsync(temp["id"].ToString()));
             }
             finally
             {

@@ -51,14 +51,19 @@ namespace WorkerEngine.Tests
         public async Task GlobalConfigurationIsReadAndShareUsageGoesToLogAnalytics()
         {
             await ShareAsync("usage", 100, 42);
+            var archive = Engine.ResourceGroup + "/providers/Microsoft.Storage/storageAccounts/archive";
+            await _engine.PutAsync(archive, new { location = "westeurope", kind = "StorageV2", sku = new { name = "Standard_LRS" } });
+            await _engine.PutAsync(archive + "/fileServices/default/shares/archive", new { properties = new { shareQuota = 10, shareUsageBytes = 0 } });
             await using (var db = new HydraDbContext())
             {
                 db.SystemStates.Add(new SystemState { Type = SystemStateType.GlobalConfig, Store = JsonConvert.SerializeObject(new SystemStateGlobalConfig { MonitoringStoreFileShareUsage = true }) });
                 await db.SaveChangesAsync();
             }
             await Engine.WaitForAsync(() => Task.FromResult(Config.GlobalConfig), n => n.MonitoringStoreFileShareUsage);
-            var logs = await Engine.WaitForAsync(() => _engine.ReceivedAsync("api/logs"), n => n.Any(m => m["logType"].ToString() == "StorageStatistics" && m["body"].Any(s => s["Share"].ToString() == "usage")));
-            var usage = logs.Last(n => n["logType"].ToString() == "StorageStatistics")["body"].Single(n => n["Share"].ToString() == "usage");
+            var logs = await Engine.WaitForAsync(() => _engine.ReceivedAsync("api/logs"), n => n.Any(m => m["logType"].ToString() == "StorageStatistics" && m["body"].Any(s => s["Share"].ToString() == "archive")));
+            var shares = logs.Last(n => n["logType"].ToString() == "StorageStatistics")["body"];
+            var usage = shares.Single(n => n["Share"].ToString() == "usage");
+            Assert.Contains(shares, n => n["Share"].ToString() == "archive");
             Assert.Equal((42, 100, "profiles", "DateTimeUtc"), ((int)usage["UsageGb"], (int)usage["QuotaGb"], usage["Name"].ToString(), logs.Last()["timeGeneratedField"].ToString()));
 
             await using (var db = new HydraDbContext())

@@ -82,6 +82,30 @@ namespace WorkerEngine.Tests
             var red = await _engine.RunAsync(new Action { Type = ActionType.HostPoolAddSessionHostPartial, Configuration = "{\"PoolGroup\":\"red\"}" });
             Assert.Equal(ActionState.Error, red.State);
             Assert.Contains("No pool with the deployment tag 'AVD.PoolGroup=red' was found", red.Result);
+
+            // the request's size and user are not left in the pool's default rollout configuration
+            var defaults = WorkerEngine.WorkerThreats.SelectMany(n => n.HostPoolsObj).Single(n => n.Id == personal).ConfigurationObj.RolloutConfiguration;
+            await ActionEngine.StartActionAsync(new Action { Type = ActionType.HostPoolAddSessionHostPartial, TargetId = personal, Configuration = configuration.Replace("carol", "erin") });
+            Assert.Equal(("Standard_D2s_v3", null), (defaults.VmSizeDefault, defaults.AssignToUsers));
+        }
+
+        [Fact]
+        public async Task AnotherSizeIsSuggestedOnlyForTheRegionalCoresLeft()
+        {
+            var compute = Engine.Subscription + "/providers/Microsoft.Compute";
+            foreach (var (size, family, limit) in new[] { ("Standard_D2s_v3", "standardDSv3Family", 4), ("Standard_D2s_v5", "standardDSv5Family", 100) })
+            {
+                await _engine.PutAsync($"{compute}/skus/{size}", new { resourceType = "virtualMachines", family, capabilities = new[] { new { name = "vCPUs", value = "2" } } });
+                await _engine.PutAsync($"{compute}/locations/quotaland/usages/{family}", new { name = new { value = family }, limit, currentValue = 0 });
+            }
+            var scene = AuthenticationEngine.AuthenticationScenes.Single(n => n.Id == Engine.SceneId);
+            Task<(int, string)> QuotaAsync() => AzureResources.QuotaHandling.RequestQuotIdForRolloutAsync(4, Engine.Subscription.Split('/')[2], "quotaland", "Standard_D2s_v3", false, scene, Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
+
+            foreach (var (regional, expected) in new[] { (8, (2, "Standard_D2s_v5")), (6, (2, "")) })
+            {
+                await _engine.PutAsync($"{compute}/locations/quotaland/usages/cores", new { name = new { value = "cores" }, limit = regional, currentValue = 0 });
+                Assert.Equal(expected, await QuotaAsync());
+            }
         }
 
         [Fact]
@@ -110,6 +134,18 @@ namespace WorkerEngine.Tests
             var timedOut = await _engine.RunAsync(ActionType.HostPoolReplaceSessionHosts, pool, JsonConvert.SerializeObject(replacement));
             Assert.Equal(ActionState.Canceled, timedOut.State);
             Assert.EndsWith("Process was canceled or timed-out", timedOut.Result);
+
+            // a host whose users were messaged is not picked again while they are logged on
+            var session = SessionHost("hp-replace", "replace-0") + "/userSessions/1";
+            await _engine.PutAsync(session, new { properties = new { userPrincipalName = "erin@contoso.com", sessionState = "Active" } });
+            await WorkerEngine.WorkerThreatsUpdateAsync();
+            replacement = new ReplacementConfiguration { HostConfiguration = rollout, BucketSize = 2, MaxWaitForAllHostsInMinutes = 10, HostsWithSessionsSendMessage = true, HostsWithSessionsSendMessageText = "Second notice", HostsWithSessionsSendMessageTimeoutMinutes = 60 };
+            var running = _engine.RunAsync(ActionType.HostPoolReplaceSessionHosts, pool, JsonConvert.SerializeObject(replacement));
+            await Engine.WaitForAsync(() => _engine.ReceivedAsync("standin/messages"), n => n.Any(m => m["messageBody"].ToString() == "Second notice"));
+            await Task.Delay(10000);
+            Assert.Single(await _engine.ReceivedAsync("standin/messages"), n => n["messageBody"].ToString() == "Second notice");
+            await _engine.DeleteAsync(session);
+            Assert.Equal(ActionState.Completed, (await running).State);
         }
 
         [Fact]

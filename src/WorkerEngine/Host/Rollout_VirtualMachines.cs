@@ -213,6 +213,8 @@ namespace WorkerEngine
                 queryTags.Add("Hydra_Resource_UniqueId", newItem.UniqueId.ToString() ?? "Unknown");
                 queryTags.Add("Hydra_Resource_DeploymentType", newItem.TargetDeploymentType.ToString() ?? "Unknown");
                 queryTags.Add("Hydra_Resource_UserId", assignToUser ?? "Unknown");
+                foreach (var queryTag in queryTags)
+                    virtualMachineData.Tags[queryTag.Key] = queryTag.Value;
 
                 var jQueryTags = virtualMachineData.GetType().GetProperty("QueryTags", Global.bindingFlagsAny)?.GetValue(virtualMachineData) as JObject;
 
@@ -260,7 +262,10 @@ namespace WorkerEngine
 
 
                     if (provisioningState == "Failed" || provisioningState == "Canceled")
+                    {
                         await Common.TasksOutput.AddToMessages(correlation, vmName, Hydra.ItemTypes.VirtualMachine, $"Failed to create virtual machine.  State: {provisioningState}.  Detailed State: {provisioningDetailedState}");
+                        break;
+                    }
 
                     await Task.Delay(60000);
 
@@ -283,6 +288,9 @@ namespace WorkerEngine
                 instance_stopWatch.Stop();
 
                 await auditLogger.setTimeFrame(Hydra.ItemTypes.VirtualMachine, instance_stopWatch.ElapsedMilliseconds, instanceStart, correlation, vmName);
+
+                if (provisioningState != "Succeeded")
+                    return new Hydra.Result { ErrorOut = true, Count = 1, Data = vmName, ErrorDetails = new List<HydraShared.ErrorActual> { new HydraShared.ErrorActual { Title = "Error creating virtual machine in Azure", Code = 500, Text = $"State: {provisioningState}.  Detailed State: {provisioningDetailedState}" } } };
 
                 errors.Add(new HydraShared.ErrorActual { Title = "", Code = 200, Text = $"VM properties updated. State: {provisioningState}.  Returning." });
 
