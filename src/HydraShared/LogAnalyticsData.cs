@@ -33,7 +33,7 @@ namespace HydraShared
             var date = DateTime.UtcNow.ToString("r");
             var body = Encoding.UTF8.GetBytes(json);
             var toSign = $"POST\n{body.Length}\napplication/json\nx-ms-date:{date}\n/api/logs";
-            var signature = Convert.ToBase64String(new HMACSHA256(Convert.FromBase64String(_sharedKey)).ComputeHash(Encoding.UTF8.GetBytes(toSign)));
+            var signature = Convert.ToBase64String(HMACSHA256.HashData(Convert.FromBase64String(_sharedKey), Encoding.UTF8.GetBytes(toSign)));
 
             var request = new HttpRequestMessage(HttpMethod.Post, _url.TrimEnd('/') + "/api/logs?api-version=2016-04-01");
             request.Headers.Add("Authorization", $"SharedKey {_workspaceId}:{signature}");

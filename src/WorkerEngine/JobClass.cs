@@ -56,13 +56,13 @@ namespace WorkerEngine
                           bool removeOldActions = await Repository.ActionsDeleteOldDataAsync(DateTime.UtcNow.AddHours(-1440));
                           bool removeOldNotification = await Repository.SystemNotificationsDeleteOldDataAsync(DateTime.UtcNow.AddHours(-72));
 
-                          if (logsResult && statisticResult)
+                          if (logsResult && statisticResult && removeOldHostPoolConfiguration && removeOldSessionHosts && removeOldUserSessions && removeOldActions && removeOldNotification)
                           {
                               Result = $"Successful finished at {DateTime.UtcNow} UTC";
                           }
                           else
                           {
-                              Result = $"Failed at {DateTime.UtcNow} UTC. CleanUp log files: {logsResult}, statistic: {statisticResult}, host pools: {removeOldHostPoolConfiguration}, actions: {removeOldActions}, user sessions: {removeOldUserSessions}, session hosts: {removeOldSessionHosts}";
+                              Result = $"Failed at {DateTime.UtcNow} UTC. CleanUp log files: {logsResult}, statistic: {statisticResult}, host pools: {removeOldHostPoolConfiguration}, actions: {removeOldActions}, user sessions: {removeOldUserSessions}, session hosts: {removeOldSessionHosts}, notifications: {removeOldNotification}";
                           }
 
                           State = JobState.Pending;
@@ -116,7 +116,7 @@ namespace WorkerEngine
 
         public void ReSchedule()
         {
-            if (ReScheduleInMinutes > 0 && State != JobState.Running)
+            if (ReScheduleInMinutes > 0 && State != JobState.Running && State != JobState.Disabled)
             {
                 // Calculate next run according to the ReScheduleInMinutes
                 DateTime now = DateTime.UtcNow;

@@ -180,7 +180,7 @@ namespace WorkerEngine
                 }
 
                 // Update job in database, if it has changed
-                var job = jobsFromDb.FirstOrDefault(n => n.Id == activeJob.Id);
+                var job = jobsFromDb?.FirstOrDefault(n => n.Id == activeJob.Id);
                 if (job != null)
                 {
                     if (job.State != activeJob.State ||

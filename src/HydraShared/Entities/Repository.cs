@@ -85,7 +85,7 @@ namespace HydraShared.Entities
             while (true)
             {
                 var current = await ActionGetAsync(action.Id);
-                if (current == null || (current.State != ActionState.Open && current.State != ActionState.Inprogress))
+                if (current == null || (current.State != ActionState.Open && current.State != ActionState.Inprogress && current.State != ActionState.Canceling))
                     return current;
                 await Task.Delay(1000);
             }

@@ -42,7 +42,7 @@ namespace WorkerEngine
         private static async Task ActionDeleteResourcesAsync((Azure.Response<VirtualMachineResource> vmXvm, Azure.Response<VirtualMachineResource> templateVmArm, ArmOperation<NetworkInterfaceResource> tempNicArm, ArmOperation<SnapshotResource> snapshotArm, ArmOperation<ManagedDiskResource> tempDiskArm, AuthenticationScene authScene, Action action, DateTime startTime, Correlation correlation) arg)
         {
             // vm
-            try { await arg.vmXvm.Value.DeleteAsync(WaitUntil.Completed); } catch { }
+            try { await arg.vmXvm.Value.DeleteAsync(WaitUntil.Completed); } catch (Exception ex) { await ActionLogAsync($"Cannot delete the temporary VM: {ex.Message}", arg.startTime, (arg.templateVmArm, arg.action, arg.correlation), 1); }
 
             // temp nic
             try
@@ -56,14 +56,20 @@ namespace WorkerEngine
             {
                 await arg.snapshotArm.Value.DeleteAsync(WaitUntil.Completed);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                await ActionLogAsync($"Cannot delete the snapshot: {ex.Message}", arg.startTime, (arg.templateVmArm, arg.action, arg.correlation), 1);
+            }
 
             // temp disk
             try
             {
                 await arg.tempDiskArm.Value.DeleteAsync(WaitUntil.Completed);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                await ActionLogAsync($"Cannot delete the temporary disk: {ex.Message}", arg.startTime, (arg.templateVmArm, arg.action, arg.correlation), 1);
+            }
 
             // Wait for 3 minutes for the NIC to be deleted after the vm has been deleted
             if (arg.tempNicArm != null && arg.tempNicArm.HasValue)

@@ -60,8 +60,9 @@ namespace WorkerEngine
                                         Config.GlobalConfig = config;
                                     }
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
+                                    _logger.LogError(ex, "The global configuration couldn't be read");
                                 }
                             }
                         }
@@ -171,7 +172,7 @@ namespace WorkerEngine
             }
             catch (Exception ex)
             {
-                _logger.LogError("Imaging automation failed", ex);
+                _logger.LogError(ex, "Imaging automation failed");
             }
 
             _isRunningImaging = false;
@@ -394,7 +395,7 @@ namespace WorkerEngine
             }
             catch (Exception ex)
             {
-                _logger.LogError("AutoadaptFileShares failed", ex);
+                _logger.LogError(ex, "AutoadaptFileShares failed");
             }
 
             _isRunningAutoadaptFileShares = false;
@@ -461,7 +462,7 @@ namespace WorkerEngine
                         }
                         catch (Exception exc)
                         {
-                            _logger.LogError($"MonitoringStoreFileShareUsage failed for scene {workerThreat.SceneId}", exc);
+                            _logger.LogError(exc, $"MonitoringStoreFileShareUsage failed for scene {workerThreat.SceneId}");
                         }
                    }));
 
@@ -470,7 +471,7 @@ namespace WorkerEngine
             }
             catch (Exception ex)
             {
-                _logger.LogError("MonitoringStoreFileShareUsage failed", ex);
+                _logger.LogError(ex, "MonitoringStoreFileShareUsage failed");
             }
 
             _isRunningMonitoringStoreFileShareUsage = false;

@@ -46,6 +46,7 @@ namespace WorkerEngine
       catch(Exception ex)
       {
        await LogStatusAsync("Couldn't find ASG, NSG or LB Backend-Pools to assign to the VM to. Message: " + ex.Message, 1, ex);
+       throw;
       }
     }
    
