@@ -1,9 +1,0 @@
-using HydraShared.Entities;
-using Microsoft.Extensions.Logging;
-
-namespace WorkerEngine
-{
-    public static partial class ActionEngine
-    {
-    }
-}
