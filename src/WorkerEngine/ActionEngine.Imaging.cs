@@ -53,21 +53,21 @@ public static partial class ActionEngine
 
         // get the machine
         Response<VirtualMachineResource>? templateVmArm = null;
-        var Shared = new { UvAsync = new Func<string, Task>(message => ActionLogAsync(message, startTime, (templateVmArm, action, correlation))) };
-        Response<VirtualMachineResource>? vmXvm = null;
+        Task LogAsync(string message) => ActionLogAsync(message, startTime, (templateVmArm, action, correlation));
+        Response<VirtualMachineResource>? tempVm = null;
         try
         {
             templateVmArm = await armClient.GetVirtualMachineResource(new ResourceIdentifier(config.VmResourceId)).GetAsync(InstanceViewType.InstanceView);
         }
         catch (Exception e)
         {
-            await Shared.UvAsync($"VM not found to start imaging: {e.Message}");
+            await LogAsync($"VM not found to start imaging: {e.Message}");
             throw new Exception($"VM not found to start imaging: {e.Message}");
         }
 
         if (templateVmArm == null || !templateVmArm.Value.HasData)
         {
-            await Shared.UvAsync("VM not found to start imaging");
+            await LogAsync("VM not found to start imaging");
             throw new Exception("VM not found to start imaging");
         }
 
@@ -80,9 +80,9 @@ public static partial class ActionEngine
         // preset managed disk settings
         var managedDiskSku = StorageAccountType.StandardLrs;
         var isTrustedLaunch = false;
-        var isTrustedLaunchSecure = false;
+        var isConfidentialVm = false;
         var enablePlatformSecureBoot = false;
-        DiskControllerType? isNvme = null;
+        DiskControllerType? diskControllerType = null;
         var useImageCopy = false;
         string imageAzResourceId = "";
         ResourceIdentifier? templateVmDiskId = null;
@@ -90,7 +90,7 @@ public static partial class ActionEngine
         // get properties of the current disks
         if (templateVmArm.Value.Data?.StorageProfile?.OSDisk?.ManagedDisk?.Id == null)
         {
-            await Shared.UvAsync("Cannot detect managed disk. Working with a non-managed disk system");
+            await LogAsync("Cannot detect managed disk. Working with a non-managed disk system");
         }
         else
         {
@@ -98,16 +98,16 @@ public static partial class ActionEngine
             var vmDisk = await armClient.GetManagedDiskResource(new ResourceIdentifier(templateVmDiskId)).GetAsync();
             managedDiskSku = vmDisk.Value.Data.Sku.Tier;
             isTrustedLaunch = vmDisk?.Value?.Data?.SecurityProfile?.SecurityType == DiskSecurityType.TrustedLaunch;
-            isTrustedLaunchSecure = vmDisk?.Value?.Data?.SecurityProfile?.SecurityType == DiskSecurityType.ConfidentialVmGuestStateOnlyEncryptedWithPlatformKey || vmDisk?.Value?.Data?.SecurityProfile?.SecurityType == DiskSecurityType.ConfidentialVmDiskEncryptedWithPlatformKey || vmDisk?.Value?.Data?.SecurityProfile?.SecurityType == DiskSecurityType.ConfidentialVmNonPersistedTPM;
+            isConfidentialVm = vmDisk?.Value?.Data?.SecurityProfile?.SecurityType == DiskSecurityType.ConfidentialVmGuestStateOnlyEncryptedWithPlatformKey || vmDisk?.Value?.Data?.SecurityProfile?.SecurityType == DiskSecurityType.ConfidentialVmDiskEncryptedWithPlatformKey || vmDisk?.Value?.Data?.SecurityProfile?.SecurityType == DiskSecurityType.ConfidentialVmNonPersistedTPM;
 
             var vmDetails = await armClient.GetVirtualMachineResource(new ResourceIdentifier(config.VmResourceId)).GetAsync();
 
             enablePlatformSecureBoot = vmDetails.Value.Data.SecurityProfile is { EncryptionAtHost: not null } && (bool)vmDetails.Value.Data.SecurityProfile.EncryptionAtHost;
 
-            isNvme = vmDetails.Value.Data.StorageProfile.DiskControllerType;
+            diskControllerType = vmDetails.Value.Data.StorageProfile.DiskControllerType;
         }
 
-        Action? action2 = null;
+        Action? powerOnAction = null;
         // Is this VM a session host?
         var vmIsSessionHost = await HydraShared.Entities.Repository.SessionHostEntityGetByVmResourceIdAsync(authScene.Id, templateVmArm.Value.Id) != null;
 
@@ -115,7 +115,7 @@ public static partial class ActionEngine
         {
             // prepare the action to start and stop the master after imaging
             var sh = await HydraShared.Entities.Repository.SessionHostEntityGetByVmResourceIdAsync(authScene.Id, templateVmArm.Value.Id);
-            action2 = new Action
+            powerOnAction = new Action
             {
                 CreatedFrom = action.CreatedFrom,
                 CorrelationParentId = action.CorrelationParentId,
@@ -129,7 +129,7 @@ public static partial class ActionEngine
         }
 
         if (vmIsSessionHost)
-            await Shared.UvAsync("The template VM is a known session host and will be started and stopped after the imaging");
+            await LogAsync("The template VM is a known session host and will be started and stopped after the imaging");
 
         // get resource groups and gallery
         Response<GalleryImageResource>? galleryImage = null;
@@ -148,10 +148,10 @@ public static partial class ActionEngine
                                    galleryImage?.Value?.Data?.Features?.Count(f => f.Name == "IsAcceleratedNetworkSupported") > 0;
 
             if (isAcceleratedMachine)
-                await Shared.UvAsync("Supporting accelerated network support on the gallery definition");
+                await LogAsync("Supporting accelerated network support on the gallery definition");
 
             // a standard VM can only be stored to a trusted launch supported definition by a managed image
-            if (!isTrustedLaunchSecure && !isTrustedLaunch && galleryImage.HasValue &&
+            if (!isConfidentialVm && !isTrustedLaunch && galleryImage.HasValue &&
                 (galleryImage?.Value?.Data?.Features?.Count(f => f.Name == "SecurityType" && f.Value == "TrustedLaunchSupported") > 0 ||
                  galleryImage?.Value?.Data?.Features?.Count(f => f.Name == "SecurityType" && f.Value == "TrustedLaunchAndConfidentialVmSupported") > 0))
                 useImageCopy = true;
@@ -163,22 +163,22 @@ public static partial class ActionEngine
             if (!(galleryImage?.Value?.Data?.Features?.Count(f => f.Name == "SecurityType" && f.Value == "TrustedLaunch") > 0 ||
                   galleryImage?.Value?.Data?.Features?.Count(f => f.Name == "SecurityType" && f.Value == "TrustedLaunchAndConfidentialVmSupported") > 0))
             {
-                await Shared.UvAsync("The VM is secure boot enabled. Please select a secure-boot-enabled Gallery definition in Azure Computer Gallery to store the image. The select Gallery definition is not secure-boot-enabled.The type must be 'Trusted Launch' - not trusted launch supported");
+                await LogAsync("The VM is secure boot enabled. Please select a secure-boot-enabled Gallery definition in Azure Computer Gallery to store the image. The select Gallery definition is not secure-boot-enabled.The type must be 'Trusted Launch' - not trusted launch supported");
                 throw new Exception("Image Gallery Definition not secure-boot-enabled");
             }
 
-            await Shared.UvAsync("The VM is secure-boot-enabled. The image will be stored directly to the selected Gallery definition");
+            await LogAsync("The VM is secure-boot-enabled. The image will be stored directly to the selected Gallery definition");
         }
 
         if (isTrustedLaunch && !isHciLocation && !isSharedManagedDisk)
         {
-            await Shared.UvAsync("The VM is secure-boot-enabled. Please select a secure-boot-enabled Gallery definition in Azure Computer Gallery to store the image or store it to Azure Local. You may have to create a Gallery and definition in the Azure Portal first.");
+            await LogAsync("The VM is secure-boot-enabled. Please select a secure-boot-enabled Gallery definition in Azure Computer Gallery to store the image or store it to Azure Local. You may have to create a Gallery and definition in the Azure Portal first.");
             throw new Exception("No secure-boot enabled image definition configured");
         }
 
-        if (isTrustedLaunchSecure && !isSharedManagedDisk)
+        if (isConfidentialVm && !isSharedManagedDisk)
         {
-            await Shared.UvAsync("The VM is a confidential. Please select a confidential-enabled Gallery definition in Azure Computer Gallery to store the image. You may have to create a Gallery and definition in the Azure Portal first.");
+            await LogAsync("The VM is a confidential. Please select a confidential-enabled Gallery definition in Azure Computer Gallery to store the image. You may have to create a Gallery and definition in the Azure Portal first.");
             throw new Exception("No confidential enabled image definition configured");
         }
 
@@ -228,7 +228,7 @@ public static partial class ActionEngine
         if (powerState != AzureVmPowerState.Deallocated)
         {
             // it is important that we stop the machine now, as we need a snapshot of the OS disk
-            await Shared.UvAsync("Deallocating template VM");
+            await LogAsync("Deallocating template VM");
             await templateVmArm.Value.DeallocateAsync(WaitUntil.Completed);
         }
 
@@ -251,7 +251,7 @@ public static partial class ActionEngine
             {
                 // run the command on the machine
                 var vmWorker = new Wvd.VmWorker(authScene, config.ServiceDomainUser, config.ServiceDomainPwEncrypted);
-                await Shared.UvAsync("Starting script collection");
+                await LogAsync("Starting script collection");
                 var result = await vmWorker.ScriptOrCollectionStart(templateVmArm.Value.Id, config.ScriptOrCollectionOnMaster.ToString(), action, false, correlation);
 
                 // running the machine could have changed the machine - get it again
@@ -260,7 +260,7 @@ public static partial class ActionEngine
                 if (powerState != AzureVmPowerState.Deallocated)
                 {
                     // it is important that we stop the machine now, as we need a snapshot of the OS disk
-                    await Shared.UvAsync("Deallocating template VM");
+                    await LogAsync("Deallocating template VM");
                     await templateVmArm.Value.DeallocateAsync(WaitUntil.Completed);
                 }
 
@@ -280,7 +280,7 @@ public static partial class ActionEngine
             var rgSubOfImage = await armClient.GetSubscriptions().GetAsync(Tools.Az.GetSubscriptionFromId(config.ImageResourceGroupId));
             var rgOfImage = await rgSubOfImage.Value.GetResourceGroupAsync(Tools.Az.GetResourceGroupFromId(config.ImageResourceGroupId));
 
-            await Shared.UvAsync("Creating a temporary snapshot of template VM");
+            await LogAsync("Creating a temporary snapshot of template VM");
             // create a snapshot
             var snapshotData = new SnapshotData(templateVmArm.Value.Data.Location);
             snapshotData.CreationData = new DiskCreationData(DiskCreateOption.Copy);
@@ -313,7 +313,7 @@ public static partial class ActionEngine
             // create temporary snapshot - as a source for the temporary disk
             snapshotArm = await rgVmOfTemplate.Value.GetSnapshots().CreateOrUpdateAsync(WaitUntil.Completed, targetDiskName, snapshotData);
 
-            await Shared.UvAsync("Creating temporary disk for temporary VM");
+            await LogAsync("Creating temporary disk for temporary VM");
             // create temporary disk from the snapshot - attach to temporary machine
             var tempDiskData = new ManagedDiskData(templateVmArm.Value.Data.Location);
             tempDiskData.CreationData = new DiskCreationData(DiskCreateOption.Copy)
@@ -376,7 +376,7 @@ public static partial class ActionEngine
                 nicData);
 
             if (!string.IsNullOrEmpty(templateVmArm.Value.Data?.Plan?.Name))
-                await Shared.UvAsync($"Detected VM plan: {templateVmArm.Value.Data.Plan.Publisher}");
+                await LogAsync($"Detected VM plan: {templateVmArm.Value.Data.Plan.Publisher}");
 
             // patch the temporary disk to allow accelerated network support
             if (isAcceleratedMachine)
@@ -388,7 +388,7 @@ public static partial class ActionEngine
                 }
                 catch (Exception ex)
                 {
-                    await Shared.UvAsync($"Cannot patch the temporary OS disk to enable accelerated network: {ex.Message}");
+                    await LogAsync($"Cannot patch the temporary OS disk to enable accelerated network: {ex.Message}");
                 }
             }
 
@@ -420,7 +420,7 @@ public static partial class ActionEngine
                 }
             };
 
-            if (isNvme.HasValue) vmData.StorageProfile.DiskControllerType = isNvme;
+            if (diskControllerType.HasValue) vmData.StorageProfile.DiskControllerType = diskControllerType;
 
             foreach (var kvp in tags)
                 try
@@ -432,21 +432,21 @@ public static partial class ActionEngine
                 }
 
             if (isTrustedLaunch)
-                await Shared.UvAsync("Creating secure-boot enabled temporary VM for generalization");
+                await LogAsync("Creating secure-boot enabled temporary VM for generalization");
             else
-                await Shared.UvAsync("Creating temporary VM for generalization");
+                await LogAsync("Creating temporary VM for generalization");
 
             // create a temporary VM using the disk of the machine
-            var vmXvmOperation = await rgVmOfTemplate.Value.GetVirtualMachines().CreateOrUpdateAsync(
+            var tempVmOperation = await rgVmOfTemplate.Value.GetVirtualMachines().CreateOrUpdateAsync(
                 WaitUntil.Completed,
                 tempName,
                 vmData);
 
-            vmXvm = await vmXvmOperation.Value.GetAsync();
+            tempVm = await tempVmOperation.Value.GetAsync();
 
             #region Run the temporary machine
 
-            await Shared.UvAsync("Applying local script engine and generalizing VM" + (config.StrongGeneralizing ? " (strong generalization)" : ""));
+            await LogAsync("Applying local script engine and generalizing VM" + (config.StrongGeneralizing ? " (strong generalization)" : ""));
 
             // run the command on the temporary machine
             var commandFileContent = await File.ReadAllLinesAsync(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Scripts", "SYDELIX-WVD-Image-Processing.ps1"));
@@ -473,19 +473,19 @@ public static partial class ActionEngine
 
             // run the command on the machine
             var tempVmWorker = new Wvd.VmWorker(authScene, config.ServiceDomainUser, config.ServiceDomainPwEncrypted);
-            var scriptResult = await tempVmWorker.RunCommandAsync(vmXvm.Value.Id, command, false, true, correlation);
+            var scriptResult = await tempVmWorker.RunCommandAsync(tempVm.Value.Id, command, false, true, correlation);
 
             if (!scriptResult.Success)
             {
-                await Shared.UvAsync($"An error occurred running the script: {scriptResult.Message}");
+                await LogAsync($"An error occurred running the script: {scriptResult.Message}");
 
                 if (Config.GlobalConfig.DebugDontDeallocateVmIfImagingFailed)
                 {
-                    await Shared.UvAsync("Deallocate temp VM for further debugging");
+                    await LogAsync("Deallocate temp VM for further debugging");
 
                     try
                     {
-                        await vmXvm.Value.DeallocateAsync(WaitUntil.Completed);
+                        await tempVm.Value.DeallocateAsync(WaitUntil.Completed);
                     }
                     catch
                     {
@@ -504,11 +504,11 @@ public static partial class ActionEngine
                 }
 
                 // bad practice but we want to clean up
-                await Shared.UvAsync("Cleaning up");
+                await LogAsync("Cleaning up");
 
                 try
                 {
-                    await vmXvm.Value.DeleteAsync(WaitUntil.Completed);
+                    await tempVm.Value.DeleteAsync(WaitUntil.Completed);
                 }
                 catch
                 {
@@ -540,8 +540,8 @@ public static partial class ActionEngine
 
                 if (vmIsSessionHost)
                 {
-                    await Shared.UvAsync("Starting and stopping master while the master is a known session host");
-                    await HydraShared.Entities.Repository.ActionSetOrUpdateAsync(action2);
+                    await LogAsync("Starting and stopping master while the master is a known session host");
+                    await HydraShared.Entities.Repository.ActionSetOrUpdateAsync(powerOnAction);
                 }
 
                 action.State = ActionState.Failed;
@@ -555,27 +555,27 @@ public static partial class ActionEngine
             {
                 if (powerState is AzureVmPowerState.Deallocating or AzureVmPowerState.Deallocated || powerOffStartTime.AddMinutes(60) < DateTime.UtcNow)
                     throw new Exception($"The temporary VM was not powered off by the generalizing script (power state: {powerState})");
-                await Shared.UvAsync("Waiting for the temporary VM (power off)");
-                powerState = await Tools.Az.GetPowerStateArmAsync((vmXvm, null, null), correlation);
+                await LogAsync("Waiting for the temporary VM (power off)");
+                powerState = await Tools.Az.GetPowerStateArmAsync((tempVm, null, null), correlation);
                 await Task.Delay(10000);
             }
 
-            await Shared.UvAsync("Deallocating temporary VM");
-            await vmXvm.Value.DeallocateAsync(WaitUntil.Completed);
+            await LogAsync("Deallocating temporary VM");
+            await tempVm.Value.DeallocateAsync(WaitUntil.Completed);
 
             // generalize
-            await Shared.UvAsync("Finalizing temporary VM");
-            await vmXvm.Value.GeneralizeAsync();
+            await LogAsync("Finalizing temporary VM");
+            await tempVm.Value.GeneralizeAsync();
 
             #endregion
 
             // is the target VM gen2?
-            var targetHci = "V1";
+            var hyperVGeneration = "V1";
             if (tempDiskArm.Value.Data.HyperVGeneration == Azure.ResourceManager.Compute.Models.HyperVGeneration.V2)
-                targetHci = "V2";
+                hyperVGeneration = "V2";
 
             // managed image
-            if (useImageCopy || !(isTrustedLaunch || config.HciLocationRemoveImageAfterCopying || config.SharedImageGalleryDefinitionRemoveImageAfterCopying || isTrustedLaunchSecure))
+            if (useImageCopy || !(isTrustedLaunch || config.HciLocationRemoveImageAfterCopying || config.SharedImageGalleryDefinitionRemoveImageAfterCopying || isConfidentialVm))
             {
                 tags["AVD.Type"] = "Image";
 
@@ -583,7 +583,7 @@ public static partial class ActionEngine
                 try
                 {
                     var existingImage = await armClient.GetDiskImageResource(new ResourceIdentifier($"{config.ImageResourceGroupId}/providers/Microsoft.Compute/images/{targetImageName}")).GetAsync();
-                    await Shared.UvAsync("Remove existing image");
+                    await LogAsync("Remove existing image");
                     await existingImage.Value.DeleteAsync(WaitUntil.Completed);
                 }
                 catch (Exception ex)
@@ -592,11 +592,11 @@ public static partial class ActionEngine
                     await authScene.ServicePrincipalInvalidLoggingTest(ex);
                 }
 
-                await Shared.UvAsync("Creating image");
+                await LogAsync("Creating image");
 
                 var diskImageData = new DiskImageData(templateVmArm.Value.Data.Location);
                 diskImageData.HyperVGeneration = tempDiskArm.Value.Data.HyperVGeneration;
-                diskImageData.SourceVirtualMachineId = vmXvm.Value.Id;
+                diskImageData.SourceVirtualMachineId = tempVm.Value.Id;
                 foreach (var kvp in tags)
                     try
                     {
@@ -611,7 +611,7 @@ public static partial class ActionEngine
                 if (useImageCopy)
                     imageAzResourceId = imageOperation.Value.Id;
 
-                await Shared.UvAsync($"Image ready: Image {targetImageName}");
+                await LogAsync($"Image ready: Image {targetImageName}");
                 // get a list of all older images of the source VM
                 if (config.ImageKeepVersions > 0)
                 {
@@ -629,7 +629,7 @@ public static partial class ActionEngine
                     {
                         for (var i1 = 0; i1 < trRes.Count - config.ImageKeepVersions; i1++)
                         {
-                            await Shared.UvAsync($"Try to delete older image {Tools.Az.GetPartOfId(trRes[i1].Id, 8)}");
+                            await LogAsync($"Try to delete older image {Tools.Az.GetPartOfId(trRes[i1].Id, 8)}");
                             try
                             {
                                 var di = armClient.GetDiskImageResource(new ResourceIdentifier(trRes[i1].Id));
@@ -650,11 +650,11 @@ public static partial class ActionEngine
 
                 if (useImageCopy)
                 {
-                    await Shared.UvAsync($"Copy image to Azure Compute gallery{deploymentSuffix}");
+                    await LogAsync($"Copy image to Azure Compute gallery{deploymentSuffix}");
                 }
                 else
                 {
-                    await Shared.UvAsync($"Creating image directly into Azure Compute gallery{deploymentSuffix}");
+                    await LogAsync($"Creating image directly into Azure Compute gallery{deploymentSuffix}");
                 }
 
                 // determine name if main version
@@ -703,7 +703,7 @@ public static partial class ActionEngine
                     sigVersionname = $"{maxMain}.{maxSub1}.{maxSub2}";
                 }
 
-                await Shared.UvAsync($"Creating image to shared image definition {Tools.Az.GetPartOfId(config.SharedImageGalleryDefinitionId, 10)} with version name {sigVersionname}");
+                await LogAsync($"Creating image to shared image definition {Tools.Az.GetPartOfId(config.SharedImageGalleryDefinitionId, 10)} with version name {sigVersionname}");
 
                 // Regional Replica Count is set to 1
                 var tr = new List<TargetRegion>();
@@ -759,11 +759,11 @@ public static partial class ActionEngine
                 {
                     gs = new GalleryArtifactVersionFullSource
                     {
-                        VirtualMachineId = vmXvm.Value.Data.Id
+                        VirtualMachineId = tempVm.Value.Data.Id
                     };
                 }
 
-                var galleryImageVerionData = new GalleryImageVersionData(vmXvm.Value.Data.Location)
+                var galleryImageVersionData = new GalleryImageVersionData(tempVm.Value.Data.Location)
                 {
                     PublishingProfile = new GalleryImageVersionPublishingProfile
                     {
@@ -778,7 +778,7 @@ public static partial class ActionEngine
                 foreach (var kvp in tags)
                     try
                     {
-                        galleryImageVerionData.Tags.Add(kvp.Key, kvp.Value);
+                        galleryImageVersionData.Tags.Add(kvp.Key, kvp.Value);
                     }
                     catch
                     {
@@ -794,18 +794,18 @@ public static partial class ActionEngine
                 foundLocationSetting = false;
                 foreach (var trItem in tr)
                 {
-                    galleryImageVerionData.PublishingProfile.TargetRegions.Add(trItem);
+                    galleryImageVersionData.PublishingProfile.TargetRegions.Add(trItem);
                     if (string.Equals(trItem.Name, trMainTargetRegionOfTemporaryDisk.Name, StringComparison.CurrentCultureIgnoreCase))
                         foundLocationSetting = true;
                 }
 
                 if (!foundLocationSetting)
                     // only if the target location is not in the list of destination regions already
-                    galleryImageVerionData.PublishingProfile.TargetRegions.Add(trMainTargetRegionOfTemporaryDisk);
+                    galleryImageVersionData.PublishingProfile.TargetRegions.Add(trMainTargetRegionOfTemporaryDisk);
 
                 // turn on shallow replication in the publishing profile
                 if (config.SharedImageGalleryDefinitionShallowReplication)
-                    galleryImageVerionData.PublishingProfile.ReplicationMode = GalleryReplicationMode.Shallow;
+                    galleryImageVersionData.PublishingProfile.ReplicationMode = GalleryReplicationMode.Shallow;
 
                 // remove duplicate version
                 if (config.SharedImageGalleryDateNaming)
@@ -816,7 +816,7 @@ public static partial class ActionEngine
                         if (imageversion is { HasValue: true })
                         {
                             await imageversion.Value.DeleteAsync(WaitUntil.Completed);
-                            await Shared.UvAsync("Removing the same version from today (UTC)");
+                            await LogAsync("Removing the same version from today (UTC)");
                         }
                     }
                     catch
@@ -825,7 +825,7 @@ public static partial class ActionEngine
                 }
 
                 // create the image version
-                await galleryImage.Value.GetGalleryImageVersions().CreateOrUpdateAsync(WaitUntil.Completed, sigVersionname, galleryImageVerionData);
+                await galleryImage.Value.GetGalleryImageVersions().CreateOrUpdateAsync(WaitUntil.Completed, sigVersionname, galleryImageVersionData);
 
                 if (config.SharedImageKeepVersions > 0)
                 {
@@ -834,7 +834,7 @@ public static partial class ActionEngine
                         for (var i1 = 0; i1 < trRes.Count - config.SharedImageKeepVersions; i1++)
                         {
                             var rd = trRes[trRes.Count - 1 - i1];
-                            await Shared.UvAsync($"Try to delete older image version {rd.Name}");
+                            await LogAsync($"Try to delete older image version {rd.Name}");
 
                             try
                             {
@@ -857,7 +857,7 @@ public static partial class ActionEngine
 
                 try
                 {
-                    await Shared.UvAsync("Uploading disk image to Azure Local (long running operation)");
+                    await LogAsync("Uploading disk image to Azure Local (long running operation)");
                     tags["AVD.Type"] = "HCI-Image";
 
                     var hciLocation = await armClient.GetGenericResource(new ResourceIdentifier(config.HciLocationId)).GetAsync();
@@ -876,7 +876,7 @@ public static partial class ActionEngine
                         ExtendedLocationType = Azure.ResourceManager.Hci.Models.ArcVmExtendedLocationType.CustomLocation,
                         Name = config.HciLocationId.ToLower()
                     };
-                    hciImageData.HyperVGeneration = targetHci.Equals("V2", StringComparison.CurrentCultureIgnoreCase) ? Azure.ResourceManager.Hci.Models.HyperVGeneration.V2 : Azure.ResourceManager.Hci.Models.HyperVGeneration.V1;
+                    hciImageData.HyperVGeneration = hyperVGeneration.Equals("V2", StringComparison.CurrentCultureIgnoreCase) ? Azure.ResourceManager.Hci.Models.HyperVGeneration.V2 : Azure.ResourceManager.Hci.Models.HyperVGeneration.V1;
                     hciImageData.OSType = Azure.ResourceManager.Hci.Models.OperatingSystemType.Windows;
                     hciImageData.ImagePath = accessUri.Value.AccessSas;
 
@@ -898,7 +898,7 @@ public static partial class ActionEngine
                                 throw e;
 
                             retry = true;
-                            await Shared.UvAsync("Uploading image to Azure Local (operation in progress)");
+                            await LogAsync("Uploading image to Azure Local (operation in progress)");
                             await Task.Delay(60000);
                         }
 
@@ -907,7 +907,7 @@ public static partial class ActionEngine
                 }
                 catch (Exception e)
                 {
-                    await Shared.UvAsync($"The download of the disk image from Azure Local failed: {e.Message}");
+                    await LogAsync($"The download of the disk image from Azure Local failed: {e.Message}");
                     action.Result += $"An error occurred: {e.Message}\n";
                     action.Exception = e.StackTrace;
                     imageFailed = true;
@@ -925,7 +925,7 @@ public static partial class ActionEngine
                 {
                     try
                     {
-                        await Shared.UvAsync("Imaging failed. Try to remove failed image");
+                        await LogAsync("Imaging failed. Try to remove failed image");
                         await hciImageOperation.Value.DeleteAsync(WaitUntil.Started);
                     }
                     catch (Exception)
@@ -934,7 +934,7 @@ public static partial class ActionEngine
                 }
                 else
                 {
-                    await Shared.UvAsync($"HCI image ready: Image {targetImageName}");
+                    await LogAsync($"HCI image ready: Image {targetImageName}");
 
                     try
                     {
@@ -951,7 +951,7 @@ public static partial class ActionEngine
                             for (var i1 = 0; i1 < trRes.Count - config.HciLocationImageKeepVersions; i1++)
                             {
                                 var oldImage = trRes[i1];
-                                await Shared.UvAsync($"Try to delete older HCI image version {oldImage.Name}");
+                                await LogAsync($"Try to delete older HCI image version {oldImage.Name}");
 
                                 _ = Task.Factory.StartNew(async () =>
                                 {
@@ -972,16 +972,16 @@ public static partial class ActionEngine
                 }
             }
 
-            await Shared.UvAsync("Cleaning up");
+            await LogAsync("Cleaning up");
 
             // remove the temporary resources in the background
             _ = Task.Factory.StartNew(async () =>
             {
                 // remove VM
-                if (vmXvm != null)
+                if (tempVm != null)
                     try
                     {
-                        await vmXvm.Value.DeleteAsync(WaitUntil.Completed);
+                        await tempVm.Value.DeleteAsync(WaitUntil.Completed);
                     }
                     catch
                     {
@@ -1031,14 +1031,14 @@ public static partial class ActionEngine
             // handling of the master VM
             if (vmIsSessionHost)
             {
-                await Shared.UvAsync("Starting and stopping master while the master is a known session host");
-                await HydraShared.Entities.Repository.ActionSetOrUpdateAsync(action2);
+                await LogAsync("Starting and stopping master while the master is a known session host");
+                await HydraShared.Entities.Repository.ActionSetOrUpdateAsync(powerOnAction);
             }
 
             // remove the custom image after copying if not required
             if (useImageCopy && !string.IsNullOrEmpty(imageAzResourceId) && (config.HciLocationRemoveImageAfterCopying || config.SharedImageGalleryDefinitionRemoveImageAfterCopying))
             {
-                await Shared.UvAsync("Deleting custom image");
+                await LogAsync("Deleting custom image");
                 try
                 {
                     var diskImg = armClient.GetDiskImageResource(new ResourceIdentifier(imageAzResourceId));
@@ -1049,7 +1049,7 @@ public static partial class ActionEngine
                 }
             }
 
-            await Shared.UvAsync("Done");
+            await LogAsync("Done");
 
             if (imageFailed)
                 action.State = ActionState.Failed;
@@ -1068,9 +1068,9 @@ public static partial class ActionEngine
 
             if (Config.GlobalConfig.DebugDontDeallocateVmIfImagingFailed)
             {
-                await Shared.UvAsync("Deallocate temp VM for further debugging");
-                if (vmXvm != null)
-                    await vmXvm.Value.DeallocateAsync(WaitUntil.Completed);
+                await LogAsync("Deallocate temp VM for further debugging");
+                if (tempVm != null)
+                    await tempVm.Value.DeallocateAsync(WaitUntil.Completed);
 
                 try
                 {
@@ -1084,11 +1084,11 @@ public static partial class ActionEngine
                 return;
             }
 
-            await Shared.UvAsync("Cleaning up");
+            await LogAsync("Cleaning up");
 
             try
             {
-                await vmXvm.Value.DeleteAsync(WaitUntil.Completed);
+                await tempVm.Value.DeleteAsync(WaitUntil.Completed);
             }
             catch
             {
@@ -1131,7 +1131,7 @@ public static partial class ActionEngine
 
                     if (nicEx.Message.Contains("seconds"))
                     {
-                        await Shared.UvAsync("Have to wait for 3 minutes before the NIC can be deleted");
+                        await LogAsync("Have to wait for 3 minutes before the NIC can be deleted");
                         await Task.Delay(181000);
 
                         try
@@ -1140,12 +1140,12 @@ public static partial class ActionEngine
                         }
                         catch (Exception retryEx)
                         {
-                            await Shared.UvAsync($"Cannot delete NIC: {retryEx.Message}");
+                            await LogAsync($"Cannot delete NIC: {retryEx.Message}");
                         }
                     }
                     else
                     {
-                        await Shared.UvAsync($"Cannot delete NIC: {nicEx.Message}");
+                        await LogAsync($"Cannot delete NIC: {nicEx.Message}");
                     }
                 }
             }
@@ -1183,8 +1183,8 @@ public static partial class ActionEngine
             // handling of the master VM
             if (vmIsSessionHost)
             {
-                await Shared.UvAsync("Starting and stopping master while the master is a known session host");
-                await HydraShared.Entities.Repository.ActionSetOrUpdateAsync(action2);
+                await LogAsync("Starting and stopping master while the master is a known session host");
+                await HydraShared.Entities.Repository.ActionSetOrUpdateAsync(powerOnAction);
             }
 
             throw ex;

@@ -39,10 +39,10 @@ namespace WorkerEngine
             await Repository.ActionSetOrUpdateAsync(arg.action);
         }
 
-        private static async Task ActionDeleteResourcesAsync((Azure.Response<VirtualMachineResource> vmXvm, Azure.Response<VirtualMachineResource> templateVmArm, ArmOperation<NetworkInterfaceResource> tempNicArm, ArmOperation<SnapshotResource> snapshotArm, ArmOperation<ManagedDiskResource> tempDiskArm, AuthenticationScene authScene, Action action, DateTime startTime, Correlation correlation) arg)
+        private static async Task ActionDeleteResourcesAsync((Azure.Response<VirtualMachineResource> tempVm, Azure.Response<VirtualMachineResource> templateVmArm, ArmOperation<NetworkInterfaceResource> tempNicArm, ArmOperation<SnapshotResource> snapshotArm, ArmOperation<ManagedDiskResource> tempDiskArm, AuthenticationScene authScene, Action action, DateTime startTime, Correlation correlation) arg)
         {
             // vm
-            try { await arg.vmXvm.Value.DeleteAsync(WaitUntil.Completed); } catch (Exception ex) { await ActionLogAsync($"Cannot delete the temporary VM: {ex.Message}", arg.startTime, (arg.templateVmArm, arg.action, arg.correlation), 1); }
+            try { await arg.tempVm.Value.DeleteAsync(WaitUntil.Completed); } catch (Exception ex) { await ActionLogAsync($"Cannot delete the temporary VM: {ex.Message}", arg.startTime, (arg.templateVmArm, arg.action, arg.correlation), 1); }
 
             // temp nic
             try
@@ -102,13 +102,13 @@ namespace WorkerEngine
             }
         }
 
-        private static async Task ActionDeleteHciImageAsync((GeneralResourceClassSimple v, Response<ResourceGroupResource> rgHciImage) arg)
+        private static async Task ActionDeleteHciImageAsync((GeneralResourceClassSimple image, Response<ResourceGroupResource> rgHciImage) arg)
         {
             Azure.ResourceManager.Hci.GalleryImageCollection rgHciImageCollection = arg.rgHciImage.Value.GetGalleryImages();
-            var tmp2Image = await rgHciImageCollection.GetIfExistsAsync(arg.v.Name);
-            if (tmp2Image != null && tmp2Image.HasValue)
+            var hciImage = await rgHciImageCollection.GetIfExistsAsync(arg.image.Name);
+            if (hciImage != null && hciImage.HasValue)
             {
-                await tmp2Image.Value.DeleteAsync(WaitUntil.Completed);
+                await hciImage.Value.DeleteAsync(WaitUntil.Completed);
             }
         }
     }

@@ -42,18 +42,18 @@ public static partial class ActionEngine
 			action.Configuration = JsonConvert.SerializeObject(replacement);
 			await Repository.ActionSetOrUpdateAsync(action);
 
-			var newImage = replacement.HostConfiguration ?? hostPool?.ConfigurationObj?.RolloutConfiguration;
+			var hostConfiguration = replacement.HostConfiguration ?? hostPool?.ConfigurationObj?.RolloutConfiguration;
 			
-			if (newImage is not null)
+			if (hostConfiguration is not null)
 			{
-				newImage.ImageResourceId = await hostPool.GetNewestImageId(newImage.ImageResourceId, false, false, null);
+				hostConfiguration.ImageResourceId = await hostPool.GetNewestImageId(hostConfiguration.ImageResourceId, false, false, null);
 			}
 			
 			var replacedHostsVersions = $"-";
 
-			if (replacement.IgnoreHostsWithEqualImage && newImage is not null)
+			if (replacement.IgnoreHostsWithEqualImage && hostConfiguration is not null)
 			{
-				replacedHostsVersions = newImage.ImageResourceId;
+				replacedHostsVersions = hostConfiguration.ImageResourceId;
 			}
 
 			var shosts = hostPool.SessionHostsObj.Where(n=>
@@ -307,7 +307,7 @@ public static partial class ActionEngine
 			action.Result += $"The process of replacing hosts ends. Non-replaced hosts: {shostsQueued.Count}";
 			_logger.LogInformation($"The process of replacing hosts ends. Non-replaced hosts: {shostsQueued.Count}", action.Scene, correlation);
 			
-			action.State = action.State = ActionState.Completed;
+			action.State = ActionState.Completed;
 
 			await Repository.ActionSetOrUpdateAsync(action);
 		}

@@ -152,8 +152,7 @@ namespace WorkerEngine
              var errorMessage = "";
              try
              {
-                 var azureCredential = await auth.GetAzResTokenCredentialAsync(correlation);
-                 var credential = azureCredential;
+                 var credential = await auth.GetAzResTokenCredentialAsync(correlation);
                  var requestContext = new Azure.Core.TokenRequestContext(new[] { Tools.Az.GetAzureEnvironmentFromName(auth.ResEndpoints).ResourceManagerEndpoint + ".default" });
                  var token = await credential.GetTokenAsync(requestContext, new System.Threading.CancellationToken());
              }
@@ -172,8 +171,7 @@ namespace WorkerEngine
                  return false;
              }
 
-             var tt = await auth.GetAzResArmClientAsync(correlation);
-             var armClient = tt;
+             var armClient = await auth.GetAzResArmClientAsync(correlation);
              var subscriptions = armClient.GetSubscriptions().GetAllAsync(CancellationToken.None);
              string firstSubName = null;
              var count = 0;

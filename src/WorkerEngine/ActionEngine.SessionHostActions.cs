@@ -31,12 +31,11 @@ namespace WorkerEngine
                 var rv4 = new Hydra.Result(true, "");
                 if (oldAllowSessions)
                 {
-                    var rv4T = await sessionHostObj.SetDrainModeAsync(false, correlation);
-                    rv4 = rv4T;
+                    rv4 = await sessionHostObj.SetDrainModeAsync(false, correlation);
                 }
                 var rv = new Hydra.Result(rv1.Success && rv2.Success && rv3.Success && rv4.Success, rv1.Message + "\n" + rv2.Message + "\n" + rv3.Message + "\n" + rv4.Message + "");
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -47,7 +46,7 @@ namespace WorkerEngine
             {
                 Hydra.Result rv = await sessionHostObj.SetDrainModeAsync(true, correlation);
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -58,7 +57,7 @@ namespace WorkerEngine
             {
                 Hydra.Result rv = await sessionHostObj.SetDrainModeAsync(false, correlation);
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -69,7 +68,7 @@ namespace WorkerEngine
             {
                 Hydra.Result rv = await sessionHostObj.LogoffUserSessionsAsync(correlation);
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -81,7 +80,7 @@ namespace WorkerEngine
                 HydraShared.V2.UserMessage userMessage = JsonConvert.DeserializeObject<HydraShared.V2.UserMessage>(action.Configuration);
                 Hydra.Result rv = await sessionHostObj.SendMessagesAsync(userMessage, correlation);
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -92,7 +91,7 @@ namespace WorkerEngine
             {
                 Hydra.Result rv = await sessionHostObj.DeleteAsync(true, false, correlation);
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -145,7 +144,7 @@ namespace WorkerEngine
                     }
                 }
 
-                action.State = action.State = !rvVmSize.Success || !rvDiskSize.Success ? ActionState.Failed : ActionState.Completed;
+                action.State = !rvVmSize.Success || !rvDiskSize.Success ? ActionState.Failed : ActionState.Completed;
             }
         }
 
@@ -156,7 +155,7 @@ namespace WorkerEngine
             {
                 Hydra.Result rv = await sessionHostObj.DeleteAsync(false, false, correlation);
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -167,7 +166,7 @@ namespace WorkerEngine
             {
                 Hydra.Result rv = await sessionHostObj.AssignUser(action.Configuration, correlation);
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -180,20 +179,20 @@ namespace WorkerEngine
                 {
                     if (!string.IsNullOrEmpty(action.Configuration))
                     {
-                        var lenght = action.Configuration.Length;
-                        if (lenght > 200)
+                        var length = action.Configuration.Length;
+                        if (length > 200)
                         {
-                            lenght = 200;
+                            length = 200;
                         }
-                        action.Configuration = action.Configuration.Substring(0, lenght);
+                        action.Configuration = action.Configuration.Substring(0, length);
                     }
                     sessionHostObj.AdvancedObj.Note = action.Configuration;
                     await sessionHostObj.SaveToDbAsync();
-                    action.State = action.State = ActionState.Completed;
+                    action.State = ActionState.Completed;
                 }
                 catch (Exception ex)
                 {
-                    action.State = action.State = ActionState.Failed;
+                    action.State = ActionState.Failed;
                     action.Result = ex.Message;
                     action.Exception = ex.Message;
                 }
@@ -208,7 +207,7 @@ namespace WorkerEngine
                 var values = JsonConvert.DeserializeObject<List<HydraShared.SessionHostAdvanced.SessionHostAdvancedScheduleClass>>(action.Configuration);
                 Hydra.Result rv = await sessionHostObj.SchedulesSet(values, correlation);
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -219,7 +218,7 @@ namespace WorkerEngine
             {
                 Hydra.Result rv = await sessionHostObj.CreateOrUpdateManagedSnapShot(correlation);
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -239,16 +238,14 @@ namespace WorkerEngine
                 var rv = new Hydra.Result(false, "");
                 if (config.RecreateInsteadOfReplace == true)
                 {
-                    var rvT = await sessionHostObj.RecreateAsync(config.HostConfiguration, false, false, false, null, config.KeepNic, config.DrainModeAfterComplete, correlation);
-                    rv = rvT;
+                    rv = await sessionHostObj.RecreateAsync(config.HostConfiguration, false, false, false, null, config.KeepNic, config.DrainModeAfterComplete, correlation);
                 }
                 else
                 {
-                    var rvT = await sessionHostObj.ReplaceAsync(config.HostConfiguration, false, false, false, null, config.DrainModeAfterComplete, correlation);
-                    rv = rvT;
+                    rv = await sessionHostObj.ReplaceAsync(config.HostConfiguration, false, false, false, null, config.DrainModeAfterComplete, correlation);
                 }
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -259,7 +256,7 @@ namespace WorkerEngine
             {
                 Hydra.Result rv = await sessionHostObj.RestoreManagedSnapShotAsync(correlation);
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -270,7 +267,7 @@ namespace WorkerEngine
             {
                 Hydra.Result rv = await sessionHostObj.ScriptOrCollectionStart(action.Configuration, false, correlation);
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -281,7 +278,7 @@ namespace WorkerEngine
             {
                 Hydra.Result rv = await userSession.DisconnectAsync(correlation);
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -292,7 +289,7 @@ namespace WorkerEngine
             {
                 Hydra.Result rv = await userSession.LogoffAsync(correlation);
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 
@@ -323,7 +320,7 @@ namespace WorkerEngine
             {
                 action.Result = "";
             }
-            action.State = action.State = failed == 0 ? ActionState.Completed : action.State = ActionState.Failed;
+            action.State = failed == 0 ? ActionState.Completed : ActionState.Failed;
         }
 
         public static async Task UserSessionMessage(HydraShared.Entities.Action action, Correlation correlation)
@@ -334,7 +331,7 @@ namespace WorkerEngine
                 HydraShared.V2.UserMessage userMessage = JsonConvert.DeserializeObject<HydraShared.V2.UserMessage>(action.Configuration);
                 Hydra.Result rv = await session.SendMessageAsync(userMessage, correlation);
                 action.Result = rv.Message;
-                action.State = action.State = rv.Success ? ActionState.Completed : action.State = ActionState.Failed;
+                action.State = rv.Success ? ActionState.Completed : ActionState.Failed;
             }
         }
 

@@ -62,16 +62,16 @@ public static partial class ActionEngine
 
 
 
-    var actionInprogress = await Repository.ActionsGetAsync(ActionState.Open, int.MaxValue);
-        if (actionInprogress != null)
+    var actionsOpen = await Repository.ActionsGetAsync(ActionState.Open, int.MaxValue);
+        if (actionsOpen != null)
         {
-            foreach (var action in actionInprogress)
+            foreach (var action in actionsOpen)
             {
                 action.State = ActionState.Canceled;
                 action.Result += "\n\nCanceled on the restart of the engine";
                 action.FinishedUtc = DateTime.UtcNow;
             }
-            await Repository.ActionsSetOrUpdateAsync(actionInprogress);
+            await Repository.ActionsSetOrUpdateAsync(actionsOpen);
         }
 
         _actionScheduler = Task.Run(async () =>
@@ -290,7 +290,7 @@ public static partial class ActionEngine
         dynamic configJson = JsonConvert.DeserializeObject<dynamic>(action.Configuration);
 
         string galleryDefName = configJson.galleryDefName.ToString();
-        string galleryDefVersionName = configJson.galleryDefVersionName.ToString(); ;
+        string galleryDefVersionName = configJson.galleryDefVersionName.ToString();
 
         var newImage = await AzureResources.CreateSessionHostAndCreateGalleryImage(action.ResourceId, action.Scene, galleryDefName, galleryDefVersionName, _logger, correlation);
         action.Result += $"{(newImage != null ? "Successfully done" : "Done with error")}\n";

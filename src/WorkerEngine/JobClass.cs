@@ -71,10 +71,10 @@ namespace WorkerEngine
                       else if (Id == Guid.Parse("d8c82fbb-4e5b-4644-84e6-00e6f7a48eaa"))
                       {
                           int concurrentUser = await Repository.UserSessionsEntityDistinctUserCountAsync(correlation);
-                          dynamic m = new ExpandoObject();
-                          m.SceneName = "All";
-                          m.CCU = concurrentUser;
-                          HydraShared.LogAnalyticsData.Engine?.PostDataAsync("ConcurrentUserUsage", JsonConvert.SerializeObject(m));
+                          dynamic usage = new ExpandoObject();
+                          usage.SceneName = "All";
+                          usage.CCU = concurrentUser;
+                          HydraShared.LogAnalyticsData.Engine?.PostDataAsync("ConcurrentUserUsage", JsonConvert.SerializeObject(usage));
 
                           // Delay
                           int delayInSec = new Random().Next(0, 301);

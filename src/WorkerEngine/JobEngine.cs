@@ -189,7 +189,7 @@ namespace WorkerEngine
                         job.ReScheduleInMinutes != activeJob.ReScheduleInMinutes || job.Configuration != activeJob.Configuration ||
                         job.Result != activeJob.Result || job.Exception != activeJob.Exception)
                     {
-                        _logger.LogDebug("Updating job properties for job " + activeJob.Name, (Job)activeJob);
+                        _logger.LogDebug("Updating job properties for job " + activeJob.Name, activeJob);
                         await Repository.JobsSetOrUpdateAsync(activeJob);
                     }
                 }
@@ -212,8 +212,7 @@ namespace WorkerEngine
                         _logger.LogInformation("Starting job " + job.Name, job);
 
                         // Add new job to the active jobs list                    
-                        JobClass jobClass = new JobClass();
-                        jobClass = _mapper.Map<Job, JobClass>(job);
+                        JobClass jobClass = _mapper.Map<Job, JobClass>(job);
                         jobClass.Initialize(_logger);
                         _activeJobs.Add(jobClass);
                         jobClass.StartJob();

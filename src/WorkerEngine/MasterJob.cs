@@ -26,7 +26,7 @@ namespace WorkerEngine
 
 
         /// <summary>
-        /// Initialize job engine.
+        /// Initialize the master job.
         /// </summary>
         /// <param name="logger"></param>
         /// <param name="config"></param>
@@ -199,11 +199,11 @@ namespace WorkerEngine
 
                     if (autoadaptShares.Any())
                     {
-                        List<Guid> guids = autoadaptShares.Select(n => n.Scene).Distinct().ToList();
+                        List<Guid> sceneIds = autoadaptShares.Select(n => n.Scene).Distinct().ToList();
                         List<string> resourceIds = autoadaptShares.Select(n => n.ResourceId).Distinct().ToList();
 
                         _logger.LogDebug($"Checking file storage for {autoadaptShares.Count} shares");
-                        ConcurrentBag<AzResStorageAccountShareUsage> storageAccountUsages = await AzureResources.GetStorageAccountShareUsagesAsync(guids, resourceIds, false, false, _logger);
+                        ConcurrentBag<AzResStorageAccountShareUsage> storageAccountUsages = await AzureResources.GetStorageAccountShareUsagesAsync(sceneIds, resourceIds, false, false, _logger);
 
                         if (storageAccountUsages.Any())
                         {

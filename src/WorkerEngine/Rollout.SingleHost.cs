@@ -59,7 +59,7 @@ namespace WorkerEngine
                 nicData.IPConfigurations.Add(new NetworkInterfaceIPConfigurationData { Name = "ipconfig1", Primary = true, Subnet = new SubnetData { Id = new ResourceIdentifier(SubNetResourceId) } });
                 foreach (var tag in tags)
                     nicData.Tags.Add(tag);
-                nicX = (await rg.Value.GetNetworkInterfaces().CreateOrUpdateAsync(WaitUntil.Completed, vmName + "-nic", nicData)).Value;
+                nic = (await rg.Value.GetNetworkInterfaces().CreateOrUpdateAsync(WaitUntil.Completed, vmName + "-nic", nicData)).Value;
                 await ApplyPostNicConfigurations();
 
                 var vmData = new VirtualMachineData(location)
@@ -76,7 +76,7 @@ namespace WorkerEngine
                         }
                     },
                     OSProfile = new VirtualMachineOSProfile { ComputerName = vmName, AdminUsername = RolloutSettings.LocalAdminName, AdminPassword = _auth.DecryptString(RolloutSettings.LocalPwEncrypted) },
-                    NetworkProfile = new VirtualMachineNetworkProfile { NetworkInterfaces = { new VirtualMachineNetworkInterfaceReference { Id = nicX.Id, Primary = true, DeleteOption = ComputeDeleteOption.Delete } } }
+                    NetworkProfile = new VirtualMachineNetworkProfile { NetworkInterfaces = { new VirtualMachineNetworkInterfaceReference { Id = nic.Id, Primary = true, DeleteOption = ComputeDeleteOption.Delete } } }
                 };
                 if (UseSpotInstance)
                 {

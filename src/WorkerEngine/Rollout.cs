@@ -35,13 +35,13 @@ namespace WorkerEngine
             && ((RolloutSettings.OptUseLoadBalancerBackendPools == null || RolloutSettings.OptUseLoadBalancerBackendPools.Count <= 0)))
          
           ) return;
-          if (!string.IsNullOrEmpty(RolloutSettings.OptUseNsg)) nicX.Data.NetworkSecurityGroup = new Azure.ResourceManager.Network.NetworkSecurityGroupData() { Id = new Azure.Core.ResourceIdentifier(RolloutSettings.OptUseNsg) };
+          if (!string.IsNullOrEmpty(RolloutSettings.OptUseNsg)) nic.Data.NetworkSecurityGroup = new Azure.ResourceManager.Network.NetworkSecurityGroupData() { Id = new Azure.Core.ResourceIdentifier(RolloutSettings.OptUseNsg) };
 
-          if (RolloutSettings.OptUseAsgs != null && RolloutSettings.OptUseAsgs.Count > 0) foreach (var asg in RolloutSettings.OptUseAsgs) nicX.Data.IPConfigurations[0].ApplicationSecurityGroups.Add(new ApplicationSecurityGroupData() { Id = new Azure.Core.ResourceIdentifier(asg) });
-          if(RolloutSettings.OptUseLoadBalancerBackendPools != null && RolloutSettings.OptUseLoadBalancerBackendPools.Count > 0) foreach (var lb in RolloutSettings.OptUseLoadBalancerBackendPools) nicX.Data.IPConfigurations[0].LoadBalancerBackendAddressPools.Add(new BackendAddressPoolData() { Id =  new Azure.Core.ResourceIdentifier(lb) });
+          if (RolloutSettings.OptUseAsgs != null && RolloutSettings.OptUseAsgs.Count > 0) foreach (var asg in RolloutSettings.OptUseAsgs) nic.Data.IPConfigurations[0].ApplicationSecurityGroups.Add(new ApplicationSecurityGroupData() { Id = new Azure.Core.ResourceIdentifier(asg) });
+          if(RolloutSettings.OptUseLoadBalancerBackendPools != null && RolloutSettings.OptUseLoadBalancerBackendPools.Count > 0) foreach (var lb in RolloutSettings.OptUseLoadBalancerBackendPools) nic.Data.IPConfigurations[0].LoadBalancerBackendAddressPools.Add(new BackendAddressPoolData() { Id =  new Azure.Core.ResourceIdentifier(lb) });
           
-          var nicOperation = await rg.Value.GetNetworkInterfaces().CreateOrUpdateAsync(Azure.WaitUntil.Completed, vmName + "-nic", nicX.Data);
-          nicX = nicOperation.Value;
+          var nicOperation = await rg.Value.GetNetworkInterfaces().CreateOrUpdateAsync(Azure.WaitUntil.Completed, vmName + "-nic", nic.Data);
+          nic = nicOperation.Value;
       }
       catch(Exception ex)
       {
@@ -92,8 +92,8 @@ namespace WorkerEngine
           var vnetResult = await vnet.GetAsync();
 
           // Azure region
-          var regionEnum = vnetResult.Value.Data.Location;
-          var region = regionEnum.Value.Name;
+          var location = vnetResult.Value.Data.Location;
+          var region = location.Value.Name;
 
           var quotaResult = await HydraShared.AzureResources.QuotaHandling.RequestQuotIdForRolloutAsync(count, HydraShared.Tools.Az.GetPartOfId(SubNetResourceId, 2), region, VmSizeDefault, UseSpotInstance, _auth, _logger);
           if(!string.IsNullOrEmpty(quotaResult.Item2) && quotaResult.Item1 > -1) {possibleCount = quotaResult.Item1; possibleCountVmSize = quotaResult.Item2; };
@@ -123,9 +123,9 @@ namespace WorkerEngine
           
           if (action != null)
           {
-            var action1 = await Repository.ActionGetAsync(action.Id);
-            action1.Result += "Starting roll out for " + namesForVms[i] + "\n";
-            await Repository.ActionSetOrUpdateAsync(action1);
+            var currentAction = await Repository.ActionGetAsync(action.Id);
+            currentAction.Result += "Starting roll out for " + namesForVms[i] + "\n";
+            await Repository.ActionSetOrUpdateAsync(currentAction);
           }
 
           await Task.Delay(count * 10);
@@ -139,19 +139,19 @@ namespace WorkerEngine
             
             if (action != null)
             {
-              var action1 = await Repository.ActionGetAsync(action.Id);
-              if(action1 != null && action1.State == ActionState.Cancelled)
+              var currentAction = await Repository.ActionGetAsync(action.Id);
+              if(currentAction != null && currentAction.State == ActionState.Cancelled)
               {
-                  action1.State = ActionState.Failed;
-                  action1.Result += "Process was canceled or timed-out";
-                  await Repository.ActionSetOrUpdateAsync(action1);
+                  currentAction.State = ActionState.Failed;
+                  currentAction.Result += "Process was canceled or timed-out";
+                  await Repository.ActionSetOrUpdateAsync(currentAction);
                   i = count;
                   runningTasks = 0;
               }
             }
           }
 
-          _logger.LogInformation($"Status - Rollout for host pool {HostPoolObj?.HostPoolV2Obj?.Name}: {i} from {count} hosts are processed; tasks: {tasks.Count}; ratio: {((1.0 * (double)i / (double)count) * 100.0):F1} %; failures: {tasks.Count(n => n.IsFaulted)}", null, "CreateHostsAsync");
+          _logger.LogInformation($"Status - Rollout for host pool {HostPoolObj?.HostPoolV2Obj?.Name}: {i} from {count} hosts are processed; tasks: {tasks.Count}; ratio: {((1.0 * i / count) * 100.0):F1} %; failures: {tasks.Count(n => n.IsFaulted)}", null, "CreateHostsAsync");
       }
 
       // Wait for timeouts and failover to failed in case of the timeout

@@ -21,7 +21,7 @@ namespace WorkerEngine
         // the host a single rollout works on
         protected string vmName;
         protected Response<ResourceGroupResource> rg;
-        protected NetworkInterfaceResource nicX;
+        protected NetworkInterfaceResource nic;
 
         public Wvd.HostPoolObj HostPoolObj { get; set; }
         public RolloutConfiguration RolloutSettings { get; set; }
