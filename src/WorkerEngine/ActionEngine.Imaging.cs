@@ -627,12 +627,12 @@ public static partial class ActionEngine
 
                     if (trRes != null && trRes.Count > config.ImageKeepVersions)
                     {
-                        for (var i1 = 0; i1 < trRes.Count - config.ImageKeepVersions; i1++)
+                        for (var i = 0; i < trRes.Count - config.ImageKeepVersions; i++)
                         {
-                            await LogAsync($"Try to delete older image {Tools.Az.GetPartOfId(trRes[i1].Id, 8)}");
+                            await LogAsync($"Try to delete older image {Tools.Az.GetPartOfId(trRes[i].Id, 8)}");
                             try
                             {
-                                var di = armClient.GetDiskImageResource(new ResourceIdentifier(trRes[i1].Id));
+                                var di = armClient.GetDiskImageResource(new ResourceIdentifier(trRes[i].Id));
                                 await di.DeleteAsync(WaitUntil.Started);
                             }
                             catch
@@ -667,7 +667,7 @@ public static partial class ActionEngine
                 }
 
                 // find maximum for version naming
-                var query3 =
+                var versionQuery =
                     $$"""
                       resources
                       | where type == "microsoft.compute/galleries/images/versions" and id startswith "{{config.SharedImageGalleryDefinitionId}}/" and name!="{{overwriteNameWithNumbers}}"
@@ -676,7 +676,7 @@ public static partial class ActionEngine
                       | order by Num desc
                       """;
 
-                var trRes = await new ResourceGraphClass(authScene, _logger).QueryResourceGraph<GeneralResourceClassSimple>(query3);
+                var trRes = await new ResourceGraphClass(authScene, _logger).QueryResourceGraph<GeneralResourceClassSimple>(versionQuery);
 
                 if (trRes != null && trRes.Count > 0 && !config.SharedImageGalleryDateNaming)
                 {
@@ -831,9 +831,9 @@ public static partial class ActionEngine
                 {
                     if (trRes is { Count: > 0 })
                     {
-                        for (var i1 = 0; i1 < trRes.Count - config.SharedImageKeepVersions; i1++)
+                        for (var i = 0; i < trRes.Count - config.SharedImageKeepVersions; i++)
                         {
-                            var rd = trRes[trRes.Count - 1 - i1];
+                            var rd = trRes[trRes.Count - 1 - i];
                             await LogAsync($"Try to delete older image version {rd.Name}");
 
                             try
@@ -948,9 +948,9 @@ public static partial class ActionEngine
                         var trRes = await new ResourceGraphClass(authScene, _logger).QueryResourceGraph<GeneralResourceClassSimple>(query);
 
                         if (config.HciLocationImageKeepVersions > 0 && trRes.Count > config.HciLocationImageKeepVersions)
-                            for (var i1 = 0; i1 < trRes.Count - config.HciLocationImageKeepVersions; i1++)
+                            for (var i = 0; i < trRes.Count - config.HciLocationImageKeepVersions; i++)
                             {
-                                var oldImage = trRes[i1];
+                                var oldImage = trRes[i];
                                 await LogAsync($"Try to delete older HCI image version {oldImage.Name}");
 
                                 _ = Task.Factory.StartNew(async () =>
